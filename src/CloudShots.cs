@@ -130,7 +130,7 @@ internal static class CloudShots
         var head = string.IsNullOrEmpty(latestSlot) ? "" : "<p class=\"fresh\">Latest " + WebUtility.HtmlEncode(latestSlot) + " chart shot is saved.</p>";
         // Both placeholders are replaced with ordinal comparison. Each one must appear in PageHtml
         // exactly as written here.
-        var html = PageHtml.Replace("{{FRESH}}", head, StringComparison.Ordinal).Replace("{{CARDS}}", cards.ToString(), StringComparison.Ordinal);
+        var html = PageHtml.Replace("{{FRESH}}", head).Replace("{{CARDS}}", cards.ToString());
         Directory.CreateDirectory(Root);
         var page = Path.Combine(Root, "index.html");
         File.WriteAllText(page, html);

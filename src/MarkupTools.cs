@@ -456,7 +456,7 @@ internal sealed class TextMark : Mark
     }
 
     private static string[] SplitLines(string text)
-        => text.Replace("\r\n", "\n", StringComparison.Ordinal).Replace('\r', '\n').Split('\n');
+        => text.Replace("\r\n", "\n").Replace('\r', '\n').Split('\n');
 
     /// <summary>
     /// The one leading both measuring and drawing share: every line advances by this

@@ -84,7 +84,7 @@ internal static class SnipController
             // The HUD is restored even when capture fails, because it was hidden above.
             RestoreHidden();
             hud.SetStatus($"Couldn't capture the screen. Exclusive fullscreen can block this — use windowed or borderless. {ex.Message}",
-                holdMs: 5000);
+                clearAfterMs: 5000);
             return;
         }
 

@@ -78,12 +78,12 @@ internal static class TrialDebug
         // Forcing trial also clears zen so the two states never both hold.
         var zen = !ForceTrial && DeskEntitlement.IsZen;
         DeskEntitlement.Set(
-            active: true,
-            trial: trial,
-            zen: zen,
+            linked: true,
+            isTrial: trial,
+            isZen: zen,
             onboardFlow: DeskEntitlement.OnboardFlow,
             missionDay: mission,
-            daysRemaining: trialing ? 8 - mission : 0,
-            trialing: trialing);
+            missionDaysLeft: trialing ? 8 - mission : 0,
+            withinMissionWeek: trialing);
     }
 }

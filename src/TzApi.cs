@@ -13,7 +13,15 @@ internal static class TzApi
 
     private static string ResolveBaseUrl()
     {
-        return "https://api.journal.example/api/app/";
+        return Environment.GetEnvironmentVariable("LORLALOR_API_BASE") ?? "https://api.journal.example/api/app/";
+    }
+
+    /// <summary>Three non-empty base64url segments joined by dots.</summary>
+    public static bool IsProbablyJwt(string token)
+    {
+        string[] parts = token.Split('.');
+        return parts.Length == 3 && parts.All(p => p.Length > 0
+            && p.All(ch => char.IsLetterOrDigit(ch) && ch < 128 || ch is '-' or '_'));
     }
 
     private static readonly string[] BeatOrder =
@@ -736,7 +744,7 @@ internal static class TzApi
         {
             // If streak info is refused, the tray falls back to an active, non-trial entitlement
             // with the stock mark, and the ad policy is left as it was.
-            DeskEntitlement.Set(active: true, isTrial: false, isZenPerformance: false);
+            DeskEntitlement.Set(linked: true, isTrial: false, isZen: false);
             return BrandMark.LorlaLor;
         }
 
@@ -756,9 +764,9 @@ internal static class TzApi
         }
 
         DeskEntitlement.Set(
-            active: true,
+            linked: true,
             isTrial: isTrial,
-            isZenPerformance: isZenPerformance,
+            isZen: isZenPerformance,
             onboardFlow: string.IsNullOrWhiteSpace(onboardFlow) ? null : onboardFlow,
             missionDay: missionDay,
             missionDaysLeft: missionDaysLeft,
@@ -909,7 +917,7 @@ internal static class TzApi
 
         // Fallback match: the first word of the label, looked for anywhere in a row name, first
         // hit wins. "WAR ROOM" can therefore match any name that contains "war".
-        string token = wanted.Split(' ', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+        string token = wanted.Split((char[])null, StringSplitOptions.RemoveEmptyEntries)
             .FirstOrDefault()?.ToLowerInvariant() ?? "";
         if (token.Length == 0)
         {
@@ -1225,7 +1233,7 @@ internal static class TzApi
             char.IsAsciiLetterOrDigit(ch) ? ch : '_').ToArray());
         while (safe.Contains("__", StringComparison.Ordinal))
         {
-            safe = safe.Replace("__", "_", StringComparison.Ordinal);
+            safe = safe.Replace("__", "_");
         }
 
         safe = safe.Trim('_');
@@ -1644,9 +1652,9 @@ internal static class TzApi
                 // On success, the trial flag is dropped, the other entitlement values are carried
                 // over, and the mission week is ended.
                 DeskEntitlement.Set(
-                    active: true,
+                    linked: true,
                     isTrial: false,
-                    isZenPerformance: DeskEntitlement.IsZen,
+                    isZen: DeskEntitlement.IsZen,
                     onboardFlow: DeskEntitlement.OnboardFlow,
                     missionDay: DeskEntitlement.MissionDay,
                     missionDaysLeft: 0,
@@ -1845,7 +1853,7 @@ internal static class TzApi
             string raw = item.ValueKind == JsonValueKind.String ? item.GetString() ?? "" : item.ToString();
             // Only the first '|' splits a rule, so "ENTRY|a|b" gives section "ENTRY" and text
             // "a|b"; text without '|' gets an empty section.
-            string[] pair = raw.Split('|', 2, StringSplitOptions.TrimEntries);
+            string[] pair = raw.Split('|', 2).Select(p => p.Trim()).ToArray();
             if (pair.Length == 2)
             {
                 list.Add(new FocusRule(pair[0], pair[1]));

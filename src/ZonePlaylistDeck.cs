@@ -1,6 +1,6 @@
 namespace LorlaLor.Companion
 {
-    internal readonly record struct ZoneTrack(ZoneKind Kind, string Id, string Title, string Subtitle, string AudioVersion, string TrackKey, bool? IsAudible, bool Locked = false);
+    internal readonly record struct ZoneTrack(ZoneKind Kind, string Id, string Title, string Subtitle, string AudioVersion, string TrackKey, bool? IsAudible = null, bool Locked = false);
 
     internal sealed class ZoneAudioPlayer : IDisposable
     {
