@@ -8,7 +8,7 @@ namespace LorlaLor.Companion;
 /// Owner-drawn button. Primary is fixed at construction; pulse and hover change only non-primary
 /// buttons.
 /// </summary>
-internal sealed class BrandButton : Control
+internal class BrandButton : Control
 {
     public BrandButton(string label, bool primary)
     {
