@@ -97,7 +97,7 @@ internal static class BrowserPage
         foreach (var c in title) if (char.IsLetter(c)) letters.Append(char.ToLowerInvariant(c));
         // Only letters are kept, so a title change in digits or punctuation alone (a ticking
         // price, say) keeps the same key and reuses the cached host.
-        return hwnd.ToInt64() + ":" + letters;
+        return (long)hwnd + ":" + letters;
     }
 
     /// <summary>The address-bar text, found top-down as an Edit control whose name mentions
