@@ -1,3 +1,5 @@
+using System.Diagnostics;
+using System.Reflection;
 using NAudio.Wave;
 
 namespace LorlaLor.Companion.Tests;
@@ -28,33 +30,63 @@ public class ZoneAudioTests
     [Fact]
     public void QuietTakeIsBroughtUpToItsPeak()
     {
-        var path = Tone(System.IO.Path.GetTempFileName() + ".wav", 0.2f);
+        var path = Tone(Path.GetTempFileName() + ".wav", 0.2f);
         WavLoudness.PeakNormalizeFile(path);
         Assert.InRange(Peak(path), 0.91f, 0.93f);
     }
 
-    [Fact]
-    public async Task TakeFromTheMicIsSavedListedPlayedAndDeleted()
-    {
-        Environment.SetEnvironmentVariable("LORLALOR_MIC", Tone(System.IO.Path.GetTempFileName() + ".wav", 0.1f, 0.2));
-        using var recorder = new VoiceRecorder();
-        var stopped = new TaskCompletionSource<bool>();
-        recorder.Start();
-        await Task.Delay(300);
-        recorder.StateChanged += (_, _) => { if (!recorder.IsRecording) stopped.TrySetResult(true); };
-        recorder.Stop();
-        await stopped.Task;
-        // The mic's tone, boosted as it came in and brought up to the peak once stopped.
-        Assert.InRange(Peak(recorder.Path), 0.91f, 0.93f);
+    private static IEnumerable<Control> All(Control root) => root.Controls.Cast<Control>().SelectMany(c => All(c).Prepend(c));
 
-        var take = PersonalRecordings.Save(recorder.Path, "Breathe slow");
-        Assert.Equal(("Breathe slow", ZoneKind.Mine), (take.Title, take.Kind));
-        Assert.Equal(take, PersonalRecordings.ListTracks().Single());
+    private static T Find<T>(Control root, Func<T, bool> match) where T : Control => All(root).OfType<T>().FirstOrDefault(match);
+
+    // What a user's click (or double-click) on the control raises.
+    private static void Click(Control c, string what = "OnClick") =>
+        typeof(Control).GetMethod(what, BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(c, new object[] { EventArgs.Empty });
+
+    private static bool PumpUntil(Func<bool> done, int ms)
+    {
+        var clock = Stopwatch.StartNew();
+        while (!done() && clock.ElapsedMilliseconds < ms)
+        {
+            Application.DoEvents();
+            Thread.Sleep(10);
+        }
+        return done();
+    }
+
+    [Fact]
+    public void TakeRecordedInTheStudioIsListedUnderMinePlayedAndDeleted()
+    {
+        Environment.SetEnvironmentVariable("LORLALOR_MIC", Tone(Path.GetTempFileName() + ".wav", 0.1f, 0.2));
+        DeskEntitlement.Set(linked: true, isTrial: false, isZen: true);
         using var player = new ZoneAudioPlayer();
-        await player.PlayAsync(new AccountStore(), take);
-        Assert.True(player.IsPlaying);
+        using var desk = new Form();
+        var zone = new ZonePanel(new AccountStore(), player) { Width = 204 };
+        desk.Controls.Add(zone);
+        desk.Show();
+        zone.IsOpen = true;
+        Click(Find<Label>(zone, l => l.Text == "MINE"));
+        Click(Find<Label>(zone, l => l.Text == "RECORD NEW"));
+
+        var studio = Application.OpenForms.OfType<RecordingStudioForm>().Single();
+        Click(Find<BrandButton>(studio, b => b.Label == "RECORD"));
+        PumpUntil(() => false, 300);
+        Click(Find<BrandButton>(studio, b => b.Label == "STOP"));
+        Assert.True(PumpUntil(() => Find<BrandButton>(studio, b => b.Label == "RECORD AGAIN") != null, 2000));
+        Find<TextBox>(studio, _ => true).Text = "Breathe";
+        Click(Find<BrandButton>(studio, b => b.Label == "SAVE"));
+        Assert.True(studio.IsDisposed);
+
+        var list = Find<ListBox>(zone, _ => true);
+        Assert.Equal(new object[] { "Breathe" }, list.Items.Cast<object>());
+        Click(list, "OnDoubleClick");
+        Assert.True(PumpUntil(() => player.IsPlaying, 2000));
+        // The mic's quiet tone, boosted as it came in and brought up to the peak once stopped.
+        Assert.InRange(Peak(player.Current!.Value.TrackKey), 0.91f, 0.93f);
+
         player.Stop();
-        PersonalRecordings.Delete(take.Id);
-        Assert.Empty(PersonalRecordings.ListTracks());
+        PersonalRecordings.Delete(PersonalRecordings.ListTracks().Single().Id);
+        Click(Find<Label>(zone, l => l.Text == "MINE"));
+        Assert.Empty(list.Items);
     }
 }
