@@ -3,6 +3,27 @@ using System.Text.Json;
 
 namespace LorlaLor.Companion;
 
+internal static class Program
+{
+    [System.STAThread]
+    private static int Main(string[] args)
+    {
+        if (args.Contains("--selftest")) return SelfTest.Run();
+        // One desk per session: a second launch wakes the running one (HudForm.WaitForShow) and leaves.
+        using var show = new System.Threading.EventWaitHandle(false, System.Threading.EventResetMode.AutoReset, "Local\\LorlaLor.Companion.Show", out var first);
+        if (!first)
+        {
+            show.Set();
+            return 0;
+        }
+
+        StartupLaunch.Run();
+        System.Windows.Forms.Application.EnableVisualStyles();
+        System.Windows.Forms.Application.Run(new HudForm());
+        return 0;
+    }
+}
+
 // Week 1 checklist. It follows the HUD: while the HUD is open and visible it stays attached to it, and it
 // goes away the moment the HUD hides or closes.
 internal sealed class Week1ChecklistForm : System.Windows.Forms.Form

@@ -217,3 +217,8 @@ int DwmGetWindowAttribute(intptr_t hwnd, int attribute, void *value, int size)
 
 int AttachConsole(int pid) { (void)pid; return isatty(1) || isatty(2); }
 int AllocConsole(void) { return 1; }
+
+/* shell32: the process's AppUserModelID only names the taskbar entry and balloons, which the X
+   desktop has no use for. */
+
+int SetCurrentProcessExplicitAppUserModelID(const uint16_t *id) { (void)id; return 0; }
