@@ -4,8 +4,11 @@ using NAudio.Wave;
 
 namespace LorlaLor.Companion.Tests;
 
-public class ZoneAudioTests
+public class ZoneAudioTests : IDisposable
 {
+    // OpenZone turns it off for its desk.
+    public void Dispose() => WindowsFormsSynchronizationContext.AutoInstall = true;
+
     // A short tone of the given peak, 16-bit mono, as the microphone or a take would hold it.
     private static string Tone(string path, float peak, double seconds = 0.3)
     {
@@ -43,15 +46,45 @@ public class ZoneAudioTests
     private static void Click(Control c, string what = "OnClick") =>
         typeof(Control).GetMethod(what, BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(c, new object[] { EventArgs.Empty });
 
+    /// <summary>
+    /// The desk's UI thread: what the code posts to it runs on the test's thread, in PumpUntil. Mono's
+    /// WinForms context, which new controls would install, posts to whichever thread first made it.
+    /// </summary>
+    private sealed class DeskThread : SynchronizationContext
+    {
+        private readonly System.Collections.Concurrent.ConcurrentQueue<(SendOrPostCallback, object?)> _posted = new();
+
+        public override void Post(SendOrPostCallback d, object? state) => _posted.Enqueue((d, state));
+
+        public void Run()
+        {
+            while (_posted.TryDequeue(out var next)) next.Item1(next.Item2);
+        }
+    }
+
     private static bool PumpUntil(Func<bool> done, int ms)
     {
         var clock = Stopwatch.StartNew();
         while (!done() && clock.ElapsedMilliseconds < ms)
         {
+            (SynchronizationContext.Current as DeskThread)?.Run();
             Application.DoEvents();
             Thread.Sleep(10);
         }
         return done();
+    }
+
+    /// <summary>The zone panel, open on a desk shown on the test's thread.</summary>
+    private static ZonePanel OpenZone(AccountStore account, ZoneAudioPlayer player)
+    {
+        WindowsFormsSynchronizationContext.AutoInstall = false;
+        SynchronizationContext.SetSynchronizationContext(new DeskThread());
+        var desk = new Form();
+        var zone = new ZonePanel(account, player) { Width = 204 };
+        desk.Controls.Add(zone);
+        desk.Show();
+        zone.IsOpen = true;
+        return zone;
     }
 
     [Fact]
@@ -60,11 +93,8 @@ public class ZoneAudioTests
         Environment.SetEnvironmentVariable("LORLALOR_MIC", Tone(Path.GetTempFileName() + ".wav", 0.1f, 0.2));
         DeskEntitlement.Set(linked: true, isTrial: false, isZen: true);
         using var player = new ZoneAudioPlayer();
-        using var desk = new Form();
-        var zone = new ZonePanel(new AccountStore(), player) { Width = 204 };
-        desk.Controls.Add(zone);
-        desk.Show();
-        zone.IsOpen = true;
+        var zone = OpenZone(new AccountStore(), player);
+        using var desk = zone.FindForm();
         Click(Find<Label>(zone, l => l.Text == "MINE"));
         Click(Find<Label>(zone, l => l.Text == "RECORD NEW"));
 
@@ -84,9 +114,61 @@ public class ZoneAudioTests
         // The mic's quiet tone, boosted as it came in and brought up to the peak once stopped.
         Assert.InRange(Peak(player.Current!.Value.TrackKey), 0.91f, 0.93f);
 
+        var take = player.Current!.Value;
         player.Stop();
-        PersonalRecordings.Delete(PersonalRecordings.ListTracks().Single().Id);
+        PersonalRecordings.Delete(take.Id);
         Click(Find<Label>(zone, l => l.Text == "MINE"));
         Assert.Empty(list.Items);
+    }
+
+    [Fact]
+    public async Task CatalogTrackPlaysLoopsAtItsEndThenStopsThereOnce()
+    {
+        var account = (await StubApi.NewAccountAsync()).Store;
+        var track = (await TzApi.FetchBeatsAsync(account))[0];
+        using var player = new ZoneAudioPlayer();
+        await player.PlayAsync(account, track);
+        Assert.True(File.Exists(await TzApi.CacheZoneAudioAsync(account, track)));
+        Assert.True(player.IsPlaying);
+
+        // The stand-in's tone lasts two seconds; looping, its end starts it again.
+        var clock = Stopwatch.StartNew();
+        var turns = new SemaphoreSlim(0);
+        player.StateChanged += (_, _) => turns.Release();
+        Assert.True(await turns.WaitAsync(5000));
+        Assert.True(player.IsPlaying && clock.Elapsed > TimeSpan.FromSeconds(1.5));
+
+        player.Loop = false;
+        await turns.WaitAsync(0);
+        Assert.True(await turns.WaitAsync(5000));
+        Assert.Equal((false, track), (player.IsPlaying, player.Current));
+        player.Stop();
+        Assert.Null(player.Current);
+    }
+
+    [Fact]
+    public void LockedTrackOrTabRaisesTheUpsellInsteadOfPlaying()
+    {
+        var stub = Task.Run(() => StubApi.NewAccountAsync(missionDay: 2)).Result;
+        Task.Run(() => TzApi.FetchBrandAsync(stub.Store)).Wait();
+        // A fresh trial week: REWIRE is still locked.
+        TrialWeekStore.Save(new TrialWeekState());
+        using var player = new ZoneAudioPlayer();
+        var zone = OpenZone(stub.Store, player);
+        using var desk = zone.FindForm();
+        var upsells = 0;
+        zone.UpsellRequested += (_, _) => upsells++;
+        Click(Find<Label>(zone, l => l.Text.StartsWith("REWIRE")));
+        var list = Find<ListBox>(zone, _ => true);
+        Assert.True(PumpUntil(() => list.Items.Count > 0, 5000));
+        Click(list, "OnDoubleClick");
+        PumpUntil(() => player.IsPlaying, 300);
+        Assert.Equal((1, false), (upsells, player.IsPlaying));
+
+        // Once the trial week is over, every tab is.
+        Task.Run(() => StubApi.SetMissionDayAsync(stub.Email, 9)).Wait();
+        Task.Run(() => TzApi.FetchBrandAsync(stub.Store)).Wait();
+        Click(Find<Label>(zone, l => l.Text.StartsWith("ZONE")));
+        Assert.Equal(2, upsells);
     }
 }
