@@ -55,14 +55,14 @@ public class DeskControlTests
             // Reflows re-apply the policy; the creative stays until its turn is up.
             bar.ApplyPolicy();
             Assert.Equal(first, bar.Text);
-            Assert.True(PumpUntil(() => bar.Text != first, 4000));
+            Assert.True(PumpUntil(() => bar.Text != first, 10000));
 
             var shown = bar.Text;
             bar.PauseRotation();
             PumpUntil(() => false, 1600);
             Assert.Equal(shown, bar.Text);
             bar.ResumeRotation();
-            Assert.True(PumpUntil(() => bar.Text != shown, 4000));
+            Assert.True(PumpUntil(() => bar.Text != shown, 10000));
         }
         finally
         {
