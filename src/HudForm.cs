@@ -1316,7 +1316,7 @@ internal sealed class HudForm : Form
         _ = PollAsync();
     }
 
-    private void ShowLink(bool signInPreferred = false)
+    internal void ShowLink(bool signInPreferred = false)
     {
         using var link = new AccountLinkForm(signInPreferred);
         if (link.ShowDialog(this) != DialogResult.OK) return;
@@ -2100,7 +2100,7 @@ internal sealed class HudForm : Form
         SetStatus("Snip shortcut is " + _snipChord);
     }
 
-    private static string FormatChord(uint mods, uint key)
+    internal static string FormatChord(uint mods, uint key)
     {
         var parts = new List<string>();
         if ((mods & NativeMethods.MOD_CONTROL) != 0) parts.Add("Ctrl");

@@ -1,0 +1,232 @@
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.Globalization;
+using System.Reflection;
+using System.Text.Json;
+
+namespace LorlaLor.Companion.Tests;
+
+/// <summary>
+/// The markup window as the snip leaves it, driven through its own buttons, keys and canvas, with
+/// the desk (a real HudForm) signed in to the journal stand-in where the job needs one.
+/// </summary>
+[Collection("StubApi")]
+public class MarkupTests
+{
+    private static readonly HttpClient Http = new();
+
+    /// <summary>
+    /// This thread as the program's UI thread: its windows' awaits come back here and run when the
+    /// waits below pump. (Mono's WinForms context, which each new Control installs unless told not
+    /// to, posts to whichever thread made the first Control.)
+    /// </summary>
+    private sealed class UiThread : SynchronizationContext
+    {
+        private readonly ConcurrentQueue<(SendOrPostCallback Call, object? State)> _posts = new();
+
+        public override void Post(SendOrPostCallback d, object? state) => _posts.Enqueue((d, state));
+
+        public void RunPosted()
+        {
+            while (_posts.TryDequeue(out var post)) post.Call(post.State);
+        }
+    }
+
+    private static void OnUiThread(Action job)
+    {
+        var (context, autoInstall) = (SynchronizationContext.Current, WindowsFormsSynchronizationContext.AutoInstall);
+        SynchronizationContext.SetSynchronizationContext(new UiThread());
+        WindowsFormsSynchronizationContext.AutoInstall = false;
+        try { job(); }
+        finally
+        {
+            WindowsFormsSynchronizationContext.AutoInstall = autoInstall;
+            SynchronizationContext.SetSynchronizationContext(context);
+        }
+    }
+
+    private static bool PumpUntil(Func<bool> done, int ms = 15000)
+    {
+        var clock = Stopwatch.StartNew();
+        while (!done() && clock.ElapsedMilliseconds < ms)
+        {
+            (SynchronizationContext.Current as UiThread)?.RunPosted();
+            Application.DoEvents();
+            Thread.Sleep(10);
+        }
+        return done();
+    }
+
+    private static T Run<T>(Task<T> task)
+    {
+        Assert.True(PumpUntil(() => task.IsCompleted));
+        return task.GetAwaiter().GetResult();
+    }
+
+    private static void Run(Task task) => Run(task.ContinueWith(t => { t.GetAwaiter().GetResult(); return 0; }));
+
+    private static IEnumerable<Control> All(Control root) => root.Controls.Cast<Control>().SelectMany(c => All(c).Prepend(c));
+
+    private static T Find<T>(Control root, Func<T, bool>? match = null) where T : Control => All(root).OfType<T>().First(match ?? (_ => true));
+
+    // What the user's click, key or mouse raises on the control.
+    private static void Raise(Control c, string what, EventArgs e) =>
+        typeof(Control).GetMethod(what, BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(c, new object[] { e });
+
+    private static void Click(MarkupForm form, string tip) => Raise(Find<GlyphButton>(form, b => b.Tip == tip), "OnClick", EventArgs.Empty);
+
+    private static void Press(Control c, string what, int x, int y) => Raise(c, what, new MouseEventArgs(MouseButtons.Left, 1, x, y, 0));
+
+    /// <summary>A black snip in a fresh markup window, with the Arrow tool picked.</summary>
+    private static MarkupForm Markup(Action<byte[]>? attachAfter = null)
+    {
+        var snip = new Bitmap(400, 240);
+        using (var g = Graphics.FromImage(snip)) g.Clear(Color.Black);
+        var form = new MarkupForm(snip, Screen.PrimaryScreen, attachAfter);
+        form.Show();
+        Click(form, "Arrow");
+        return form;
+    }
+
+    /// <summary>A left-to-right drag across the canvas, <paramref name="below"/> view pixels under its middle.</summary>
+    private static void DrawArrow(MarkupForm form, int below = 0)
+    {
+        var canvas = Find<MarkupCanvas>(form);
+        int x = canvas.ClientSize.Width / 2, y = canvas.ClientSize.Height / 2 + below;
+        Press(canvas, "OnMouseDown", x - 60, y);
+        Press(canvas, "OnMouseMove", x, y);
+        Press(canvas, "OnMouseUp", x + 60, y);
+    }
+
+    /// <summary>The rows of the image's middle column that carry ink.</summary>
+    private static List<int> InkedRows(byte[] png)
+    {
+        using var image = new Bitmap(new MemoryStream(png));
+        return Enumerable.Range(0, image.Height).Where(y => image.GetPixel(image.Width / 2, y).GetBrightness() > 0.5f).ToList();
+    }
+
+    private static JsonElement Data(AccountStore account, string path)
+    {
+        using var request = new HttpRequestMessage(HttpMethod.Get, TzApi.BaseUrl + path);
+        request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", account.Token);
+        using var response = Run(Http.SendAsync(request));
+        return JsonDocument.Parse(Run(response.Content.ReadAsStringAsync())).RootElement.GetProperty("data").Clone();
+    }
+
+    /// <summary>
+    /// The desk signed in as the account with its strategy picked, once its poll has brought the
+    /// strategy and the live session in; the markup window reads both from it.
+    /// </summary>
+    private static void WithDesk(Action<AccountStore, int, int> job) => OnUiThread(() =>
+    {
+        AccountStore account = Run(StubApi.NewAccountAsync()).Store;
+        Run(TzApi.SaveStrategyAsync(account, "Breakout", new[] { "Wait for the close" }));
+        int strategyId = Run(TzApi.FetchAsync(account)).StrategyId;
+        int sessionId = Run(TzApi.StartDeskSessionAsync(account, strategyId));
+        account.Save();
+        StrategyPick.Save(strategyId);
+        var desk = new HudForm();
+        try
+        {
+            Assert.True(PumpUntil(() => desk.CurrentStrategyId == strategyId && HudForm.ActiveSessionId == sessionId));
+            job(account, strategyId, sessionId);
+        }
+        finally
+        {
+            // A poll still under way would set the entitlement and ad policy in later tests.
+            PumpUntil(() => !(bool)typeof(HudForm).GetField("_polling", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(desk));
+            desk.ExitApp();
+            desk.Dispose();
+            SnipController.BindHud(null);
+            File.Delete(AccountStore.FilePath);
+        }
+    });
+
+    [Fact]
+    public void AMarkedShotLandsInTheSessionWithItsSlotThenOnTheOpenTrade() => WithDesk((account, _, sessionId) =>
+    {
+        var form = Markup();
+        DrawArrow(form);
+        Click(form, "Send to the journal");
+        Assert.True(PumpUntil(() => form.IsDisposed));
+        var chart = Assert.Single(Data(account, "pvt/sessionControl/getActiveSession").GetProperty("session").GetProperty("charts").EnumerateArray());
+        Assert.Equal("before", chart.GetProperty("slot").GetString());
+        Assert.NotEmpty(InkedRows(Run(Http.GetByteArrayAsync(chart.GetProperty("url").GetString()))));
+
+        long tradeId = Run(TzApi.LogSessionTradeAsync(account, new DeskSessionTradeDraft { Outcome = "win", Followed = true }));
+        form = Markup();
+        DrawArrow(form);
+        var slot = Find<ChartSlotPick>(form);
+        Press(slot, "OnMouseDown", slot.Width - 10, 10);
+        Click(form, "Send to the journal");
+        Assert.True(PumpUntil(() => form.IsDisposed));
+        var trade = Assert.Single(Data(account, "pvt/sessionControl/trades/open").GetProperty("trades").EnumerateArray());
+        Assert.Equal(tradeId, trade.GetProperty("tradeId").GetInt64());
+        Assert.Equal("after", Assert.Single(trade.GetProperty("charts").EnumerateArray()).GetProperty("slot").GetString());
+        // The trade's shot is not the session's too.
+        Assert.Single(Data(account, "pvt/sessionControl/getActiveSession").GetProperty("session").GetProperty("charts").EnumerateArray());
+    });
+
+    [Fact]
+    public void APinnedReminderIsKeptOnThisPcAndReachesTheStrategysSetupChart() => WithDesk((account, strategyId, _) =>
+    {
+        var form = Markup();
+        DrawArrow(form);
+        Click(form, "Pin as the rules reminder");
+        Assert.True(PumpUntil(() => form.IsDisposed));
+
+        var local = File.ReadAllBytes(Path.Combine(SetupShots.Dir, strategyId + ".png"));
+        Assert.NotEmpty(InkedRows(local));
+        var strategy = Run(TzApi.FetchAsync(account)).Strategies.Single(s => s.Id == strategyId);
+        Assert.Equal(local, Run(TzApi.DownloadPngAsync(strategy.SetupChartUrl)));
+        // The server's stamp replaced the pending marker, so the next pull keeps the local copy.
+        var stamp = File.ReadAllText(Path.Combine(SetupShots.Dir, strategyId + ".png.at"));
+        Assert.Equal(DateTime.Parse(strategy.SetupChartAt, CultureInfo.InvariantCulture).ToUniversalTime(), DateTime.Parse(stamp, CultureInfo.InvariantCulture).ToUniversalTime());
+    });
+
+    [Fact]
+    public void SavingOnThisPcWritesTheGalleryUntilAnUnlinkedInstallIsPastItsGraceDays()
+    {
+        var shots = Path.Combine(CloudShots.Root, "shots");
+        if (Directory.Exists(shots)) Directory.Delete(shots, true);
+        try
+        {
+            new AccountStore { InstalledUtc = DateTime.UtcNow.AddDays(-6).ToString("o") }.Save();
+            var form = Markup();
+            DrawArrow(form);
+            Click(form, "Save on this PC");
+            Assert.True(PumpUntil(() => form.IsDisposed));
+            var saved = Assert.Single(Directory.GetFiles(shots));
+            Assert.NotEmpty(InkedRows(File.ReadAllBytes(saved)));
+            Assert.Contains(Path.GetFileName(saved), File.ReadAllText(Path.Combine(CloudShots.Root, "index.html")));
+
+            new AccountStore { InstalledUtc = DateTime.UtcNow.AddDays(-8).ToString("o") }.Save();
+            form = Markup();
+            DrawArrow(form);
+            Click(form, "Save on this PC");
+            Assert.False(form.IsDisposed);
+            Assert.Contains("Link the phone", Find<Label>(form, l => l.Text.Length > 0 && l.Dock == DockStyle.Fill).Text);
+            Assert.Single(Directory.GetFiles(shots));
+            form.Close();
+        }
+        finally { File.Delete(AccountStore.FilePath); }
+    }
+
+    [Fact]
+    public void UndoTakesTheLastMarkAndAttachAfterGetsTheRenderedPng()
+    {
+        byte[]? attached = null;
+        var form = Markup(png => attached = png);
+        DrawArrow(form);
+        DrawArrow(form, below: 60);
+        Raise(form, "OnKeyDown", new KeyEventArgs(Keys.Control | Keys.Z));
+        Assert.True(form.HasMarks);
+        Click(form, "Attach to the trade");
+
+        Assert.True(PumpUntil(() => form.IsDisposed));
+        var rows = InkedRows(attached!);
+        Assert.NotEmpty(rows);
+        // Only the first arrow, across the middle, is left.
+        Assert.All(rows, y => Assert.InRange(y, 120 - 10, 120 + 10));
+    }
+}
