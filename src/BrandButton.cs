@@ -5,8 +5,8 @@ using System.Windows.Forms;
 namespace LorlaLor.Companion;
 
 /// <summary>
-/// Owner-drawn button. Primary is fixed at construction; pulse and hover change only non-primary
-/// buttons.
+/// Owner-drawn button. Primary may change after construction (a picked chip is primary); pulse and
+/// hover change only non-primary buttons.
 /// </summary>
 internal class BrandButton : Control
 {
@@ -27,13 +27,18 @@ internal class BrandButton : Control
     private bool _hot;
     private bool _pulse;
     private bool _pulseForcePrimary;
+    private bool _primary;
     /// <summary>
     /// The WinForms timer ticks on the UI thread. Each 420ms tick flips the pulse, so one full
     /// on/off cycle takes 840ms.
     /// </summary>
     private readonly System.Windows.Forms.Timer _pulseTick = new() { Interval = 420 };
     public string Label { get; private set; }
-    public bool Primary { get; }
+    public bool Primary
+    {
+        get => _primary;
+        set { _primary = value; Invalidate(); }
+    }
 
     public void SetLabel(string label)
     {
