@@ -1271,6 +1271,8 @@ internal sealed class HudForm : Form
     /// <summary>Opens the browser to add rules; while signed out it also starts the browser sign-in handoff.</summary>
     private void OpenDeskRules()
     {
+        // A linked account with no strategy yet adds its entry rules on this PC instead.
+        if (_live.Linked && _live.Strategies.Count == 0) { _ = AddFirstRulesAsync(); return; }
         try
         {
             var url = DeskRulesUrl;
@@ -1294,6 +1296,20 @@ internal sealed class HudForm : Form
             System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(url) { UseShellExecute = true });
         }
         catch (System.ComponentModel.Win32Exception) { SetStatus("Could not open the browser."); }
+    }
+
+    /// <summary>Saves the rules typed into FirstRuleForm as the account's strategy; the poll then shows them.</summary>
+    private async Task AddFirstRulesAsync()
+    {
+        using var form = new FirstRuleForm();
+        if (form.ShowDialog(this) != DialogResult.OK) return;
+        try
+        {
+            await TzApi.SaveStrategyAsync(_account, form.StrategyName, form.EntryRules);
+            SetStatus("Rules saved.");
+            await PollAsync();
+        }
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or InvalidOperationException) { SetStatus(ex.Message); }
     }
 
     private void AcceptBrowserToken(string token)
