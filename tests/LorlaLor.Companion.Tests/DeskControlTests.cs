@@ -32,6 +32,8 @@ public class DeskControlTests
     public void AdSlotTakesItsHeightAndCreativeFromThePolicyAndRotates()
     {
         var before = CompanionPolicyStore.Current;
+        // Under Mono a timer started on a thread with no message queue yet never ticks.
+        Application.DoEvents();
         using var bar = new AdSlot("bar") { Width = 188 };
         using var markup = new AdSlot("markup") { Width = 300 };
         try

@@ -69,6 +69,9 @@ public class ZoneAudioTests
         Click(Find<Label>(zone, l => l.Text == "RECORD NEW"));
 
         var studio = Application.OpenForms.OfType<RecordingStudioForm>().Single();
+        // The capture reports its end on the thread it ran on: Mono's WinForms context would post it
+        // to the first thread that used WinForms, which need not be this one.
+        SynchronizationContext.SetSynchronizationContext(null);
         Click(Find<BrandButton>(studio, b => b.Label == "RECORD"));
         PumpUntil(() => false, 300);
         Click(Find<BrandButton>(studio, b => b.Label == "STOP"));
