@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -16,24 +15,10 @@ public class DeskControlTests
     private static void UsePolicy(CompanionPolicy policy) =>
         typeof(CompanionPolicyStore).GetField("_current", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, policy);
 
-    /// <summary>Runs the UI thread's timers until the condition holds or the time is up.</summary>
-    private static bool PumpUntil(Func<bool> done, int ms)
-    {
-        var clock = Stopwatch.StartNew();
-        while (!done() && clock.ElapsedMilliseconds < ms)
-        {
-            Application.DoEvents();
-            Thread.Sleep(20);
-        }
-        return done();
-    }
-
     [Fact]
-    public void AdSlotTakesItsHeightAndCreativeFromThePolicyAndRotates()
+    public void AdSlotTakesItsHeightAndCreativeFromThePolicyAndRotates() => Ui.On(() =>
     {
         var before = CompanionPolicyStore.Current;
-        // Under Mono a timer started on a thread with no message queue yet never ticks.
-        Application.DoEvents();
         using var bar = new AdSlot("bar") { Width = 188 };
         using var markup = new AdSlot("markup") { Width = 300 };
         try
@@ -57,21 +42,21 @@ public class DeskControlTests
             // Reflows re-apply the policy; the creative stays until its turn is up.
             bar.ApplyPolicy();
             Assert.Equal(first, bar.Text);
-            Assert.True(PumpUntil(() => bar.Text != first, 10000));
+            Assert.True(Ui.PumpUntil(() => bar.Text != first, 10000));
 
             var shown = bar.Text;
             bar.PauseRotation();
-            PumpUntil(() => false, 1600);
+            Ui.PumpUntil(() => false, 1600);
             Assert.Equal(shown, bar.Text);
             bar.ResumeRotation();
-            Assert.True(PumpUntil(() => bar.Text != shown, 10000));
+            Assert.True(Ui.PumpUntil(() => bar.Text != shown, 10000));
         }
         finally
         {
             CompanionPolicyStore.SetPartnerCreative(null);
             UsePolicy(before);
         }
-    }
+    });
 
     [Fact]
     public void RuleToggleMeasureWrapsThenClipsPastThreeLines()

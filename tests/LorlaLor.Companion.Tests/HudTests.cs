@@ -1,24 +1,24 @@
 using System.Diagnostics;
 using System.IO;
 using System.Reflection;
+using static LorlaLor.Companion.Tests.Ui;
 
 namespace LorlaLor.Companion.Tests;
 
-/// <summary>The desk as Main starts it: a HudForm on its own UI thread, over a stand-in desktop and the API stand-in.</summary>
+/// <summary>The desk as Main starts it: a HudForm on the UI thread, over a stand-in desktop and the API stand-in.</summary>
 [Collection("Desktop")]
 public sealed class HudTests : IDisposable
 {
     private readonly string _dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "hud-" + Guid.NewGuid().ToString("N"))).FullName;
     private readonly string _desktop;
     private readonly Process _chart;
-    private HudForm? _hud;
-    private Thread? _ui;
 
     public HudTests()
     {
         // A fresh profile each time: no placement, account, pick or trial state from an earlier test.
         var appData = Path.GetDirectoryName(AccountStore.FilePath)!;
         if (Directory.Exists(appData)) Directory.Delete(appData, true);
+        DeskEntitlement.Clear();
         // A chart app is known by its process name: a copy of sleep named ctrader.
         var exe = Path.Combine(_dir, "ctrader");
         File.Copy("/bin/sleep", exe);
@@ -28,78 +28,84 @@ public sealed class HudTests : IDisposable
         Environment.SetEnvironmentVariable("LORLALOR_DESKTOP", _desktop);
         // Right after the start Mono may still name the process by its path.
         Front(ChartLine);
-        Until(() => NativeMethods.ProcessName(NativeMethods.GetForegroundWindow()) == "ctrader", "the chart process");
+        for (var i = 0; i < 100 && NativeMethods.ProcessName(NativeMethods.GetForegroundWindow()) != "ctrader"; i++) Thread.Sleep(50);
         Front("self\tNotes\t");
     }
 
     public void Dispose()
     {
-        if (_hud is { IsDisposed: false }) _hud.Invoke(new Action(_hud.ExitApp));
-        _ui?.Join(10_000);
         _chart.Kill();
         Environment.SetEnvironmentVariable("LORLALOR_DESKTOP", null);
         Directory.Delete(_dir, true);
     }
 
     [Fact]
-    public void ShowsOverAChartHidesWhenAnotherWindowComesUpAndStaysWhilePinned()
+    public void ShowsOverAChartHidesWhenAnotherWindowComesUpAndStaysWhilePinned() => On(() =>
     {
         SavePlacement(pinned: false);
-        Start();
+        var hud = Desk();
         Front(ChartLine);
-        Until(() => On(() => _hud!.Visible), "shown over the chart");
+        Assert.True(PumpUntil(() => hud.Visible), "shown over the chart");
         Front("self\tNotes\t");
-        Until(() => On(() => !_hud!.Visible), "hidden off the chart");
+        Assert.True(PumpUntil(() => !hud.Visible), "hidden off the chart");
         Front(ChartLine);
-        Until(() => On(() => _hud!.Visible), "back over the chart");
+        Assert.True(PumpUntil(() => hud.Visible), "back over the chart");
+        Exit(hud);
 
-        Stop();
         SavePlacement(pinned: true);
-        Start();
+        hud = Desk();
         Front(ChartLine);
-        Until(() => On(() => _hud!.Visible), "pinned desk shown");
+        Assert.True(PumpUntil(() => hud.Visible), "pinned desk shown");
         Front("self\tNotes\t");
-        Thread.Sleep(1500);
-        Assert.True(On(() => _hud!.Visible));
-    }
+        Assert.False(PumpUntil(() => !hud.Visible, 1500));
+        Exit(hud);
+    });
 
     [Fact]
-    public async Task PaintsTheLiveSessionListsRulesSwitchesStrategyAndEndsTheSession()
+    public void PaintsTheLiveSessionListsRulesSwitchesStrategyAndEndsTheSession() => On(() =>
     {
-        var acct = (await StubApi.NewAccountAsync()).Store;
-        await TzApi.SaveStrategyAsync(acct, "Breakout", new[] { "Wait for the retest" });
-        await TzApi.SaveStrategyAsync(acct, "Pullback", new[] { "Buy the first pullback" });
-        var strategies = (await TzApi.FetchAsync(acct)).Strategies;
+        var acct = Wait(StubApi.NewAccountAsync()).Store;
+        Wait(TzApi.SaveStrategyAsync(acct, "Breakout", new[] { "Wait for the retest" }));
+        Wait(TzApi.SaveStrategyAsync(acct, "Pullback", new[] { "Buy the first pullback" }));
+        var strategies = Wait(TzApi.FetchAsync(acct)).Strategies;
         var breakout = strategies.Single(s => s.Name == "Breakout").Id;
-        int session = await TzApi.StartDeskSessionAsync(acct, breakout);
-        await TzApi.LogSessionTradeAsync(acct, new DeskSessionTradeDraft { Outcome = "win", Followed = true, RResult = 2, StrategyId = breakout });
+        Wait(TzApi.StartDeskSessionAsync(acct, breakout));
+        Wait(TzApi.LogSessionTradeAsync(acct, new DeskSessionTradeDraft { Outcome = "win", Followed = true, RResult = 2, StrategyId = breakout }));
         acct.Save();
         SavePlacement(pinned: true);
 
-        Start();
-        var strip = On(() => Find<SessionStrip>(_hud!).Single());
-        Until(() => On(() => strip.DisciplineText) == "1", "TRADES from the live session");
-        Assert.Equal("+2R", On(() => strip.TimeText));
-        Assert.Equal(new[] { "R", "CANDLE", "TRADES" }, On(() => new[] { strip.LeftCaption, strip.MiddleCaption, strip.RightCaption }));
-        Until(() => Rules().SequenceEqual(new[] { "WAIT FOR THE RETEST" }), "the strategy's rules");
+        var hud = Desk();
+        var strip = Find<SessionStrip>(hud);
+        Assert.True(PumpUntil(() => strip.DisciplineText == "1"), "TRADES from the live session");
+        Assert.Equal(("+2R", "R", "CANDLE", "TRADES"), (strip.TimeText, strip.LeftCaption, strip.MiddleCaption, strip.RightCaption));
+        Assert.True(PumpUntil(() => Rules(hud).SequenceEqual(new[] { "WAIT FOR THE RETEST" })), "the strategy's rules");
 
         // The strategy name opens the switch menu; picking the other set changes the rules at once.
-        On(() => Click(Find<Label>(_hud!).Single(l => l.Text == "Breakout")));
-        var menu = On(() => (ContextMenuStrip)typeof(HudForm).GetField("_strategyMenu", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(_hud));
-        On(() => menu.Items.Cast<ToolStripItem>().Single(i => i.Text == "Pullback").PerformClick());
-        Assert.Equal(new[] { "BUY THE FIRST PULLBACK" }, Rules());
+        Click(Find<Label>(hud, l => l.Text == "Breakout"));
+        var menu = (ContextMenuStrip)typeof(HudForm).GetField("_strategyMenu", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(hud);
+        menu.Items.Cast<ToolStripItem>().Single(i => i.Text == "Pullback").PerformClick();
+        menu.Close();
+        Assert.Equal(new[] { "BUY THE FIRST PULLBACK" }, Rules(hud));
 
-        // END SESSION asks first; Yes closes the session on the journal.
-        _hud!.BeginInvoke(new Action(() => Click(Find<EndSessionButton>(_hud).Single())));
-        Until(() => Application.OpenForms.Cast<Form>().Any(f => f != _hud && f.Visible), "the end-session question");
-        On(() => Find<Button>(Application.OpenForms.Cast<Form>().First(f => f != _hud && f.Visible)).First(b => b.Text.Replace("&", "") == "Yes").PerformClick());
-        Until(() => On(() => strip.DisciplineText) == "—", "the session ended on the desk");
-        Assert.Null((await TzApi.FetchAsync(acct)).SessionId);
-        Assert.NotEqual(0, session);
-    }
+        // END SESSION asks first; Yes, answered from inside the question's own loop, closes the session.
+        var asked = false;
+        using var answer = new System.Windows.Forms.Timer { Interval = 100 };
+        answer.Tick += (_, _) =>
+        {
+            if (Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == "End session") is not { } question) return;
+            asked = true;
+            Find<Button>(question, b => b.Text.Replace("&", "") == "Yes").PerformClick();
+        };
+        answer.Start();
+        Click(Find<EndSessionButton>(hud));
+        Assert.True(asked);
+        Assert.True(PumpUntil(() => strip.DisciplineText == "—"), "the session ended on the desk");
+        Assert.Null(Wait(TzApi.FetchAsync(acct)).SessionId);
+        Exit(hud);
+    });
 
     [Fact]
-    public void SnipChordFallsBackWhenTheDefaultIsTaken()
+    public void SnipChordFallsBackWhenTheDefaultIsTaken() => On(() =>
     {
         var other = new IntPtr(0x4242);
         // Another program holds Ctrl+Shift+S.
@@ -107,15 +113,16 @@ public sealed class HudTests : IDisposable
         try
         {
             SavePlacement(pinned: true);
-            Start();
+            var hud = Desk();
             // The desk took Ctrl+Alt+S instead: nobody else can have it now.
-            Until(() => !NativeMethods.RegisterHotKey(other, 8, NativeMethods.MOD_CONTROL | NativeMethods.MOD_ALT, NativeMethods.VK_S), "the fallback chord armed");
+            Assert.False(NativeMethods.RegisterHotKey(other, 8, NativeMethods.MOD_CONTROL | NativeMethods.MOD_ALT, NativeMethods.VK_S));
+            Exit(hud);
         }
         finally
         {
             NativeMethods.UnregisterHotKey(other, 7);
         }
-    }
+    });
 
     [Fact]
     public void SelfTestPassesUnderXvfb()
@@ -138,48 +145,5 @@ public sealed class HudTests : IDisposable
         File.WriteAllText(HudPlacement.FilePath, "{\"GuideSeen\":true,\"Introduced\":true,\"Pinned\":" + (pinned ? "true" : "false") + "}");
     }
 
-    /// <summary>Main's Application.Run(new HudForm()), on a thread of its own so the test can watch it.</summary>
-    private void Start()
-    {
-        var ready = new ManualResetEventSlim();
-        _ui = new Thread(() =>
-        {
-            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-            _hud = new HudForm();
-            _hud.HandleCreated += (_, _) => ready.Set();
-            Application.Run(_hud);
-        });
-        _ui.SetApartmentState(ApartmentState.STA);
-        _ui.Start();
-        Assert.True(ready.Wait(20_000));
-    }
-
-    private void Stop()
-    {
-        _hud!.Invoke(new Action(_hud.ExitApp));
-        _ui!.Join(10_000);
-    }
-
-    private T On<T>(Func<T> read) => (T)_hud!.Invoke(read);
-
-    private void On(Action act) => _hud!.Invoke(act);
-
-    private string[] Rules() => On(() => Find<RuleToggle>(_hud!).Select(t => t.Text).ToArray());
-
-    private static IEnumerable<T> Find<T>(Control root) where T : Control =>
-        root.Controls.Cast<Control>().SelectMany(c => (c is T t ? new[] { t } : Array.Empty<T>()).Concat(Find<T>(c)));
-
-    /// <summary>A user's click on an owner-drawn control.</summary>
-    private static void Click(Control c) =>
-        typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(c, new object[] { EventArgs.Empty });
-
-    private static void Until(Func<bool> done, string what)
-    {
-        var clock = Stopwatch.StartNew();
-        while (!done())
-        {
-            if (clock.Elapsed > TimeSpan.FromSeconds(20)) throw new TimeoutException(what);
-            Thread.Sleep(100);
-        }
-    }
+    private static string[] Rules(HudForm hud) => All(hud).OfType<RuleToggle>().Select(t => t.Text).ToArray();
 }

@@ -1,8 +1,7 @@
-using System.Collections.Concurrent;
-using System.Diagnostics;
 using System.Globalization;
 using System.Reflection;
 using System.Text.Json;
+using static LorlaLor.Companion.Tests.Ui;
 
 namespace LorlaLor.Companion.Tests;
 
@@ -15,65 +14,7 @@ public class MarkupTests
 {
     private static readonly HttpClient Http = new();
 
-    /// <summary>
-    /// This thread as the program's UI thread: its windows' awaits come back here and run when the
-    /// waits below pump. (Mono's WinForms context, which each new Control installs unless told not
-    /// to, posts to whichever thread made the first Control.)
-    /// </summary>
-    private sealed class UiThread : SynchronizationContext
-    {
-        private readonly ConcurrentQueue<(SendOrPostCallback Call, object? State)> _posts = new();
-
-        public override void Post(SendOrPostCallback d, object? state) => _posts.Enqueue((d, state));
-
-        public void RunPosted()
-        {
-            while (_posts.TryDequeue(out var post)) post.Call(post.State);
-        }
-    }
-
-    private static void OnUiThread(Action job)
-    {
-        var (context, autoInstall) = (SynchronizationContext.Current, WindowsFormsSynchronizationContext.AutoInstall);
-        SynchronizationContext.SetSynchronizationContext(new UiThread());
-        WindowsFormsSynchronizationContext.AutoInstall = false;
-        try { job(); }
-        finally
-        {
-            WindowsFormsSynchronizationContext.AutoInstall = autoInstall;
-            SynchronizationContext.SetSynchronizationContext(context);
-        }
-    }
-
-    private static bool PumpUntil(Func<bool> done, int ms = 15000)
-    {
-        var clock = Stopwatch.StartNew();
-        while (!done() && clock.ElapsedMilliseconds < ms)
-        {
-            (SynchronizationContext.Current as UiThread)?.RunPosted();
-            Application.DoEvents();
-            Thread.Sleep(10);
-        }
-        return done();
-    }
-
-    private static T Run<T>(Task<T> task)
-    {
-        Assert.True(PumpUntil(() => task.IsCompleted));
-        return task.GetAwaiter().GetResult();
-    }
-
-    private static void Run(Task task) => Run(task.ContinueWith(t => { t.GetAwaiter().GetResult(); return 0; }));
-
-    private static IEnumerable<Control> All(Control root) => root.Controls.Cast<Control>().SelectMany(c => All(c).Prepend(c));
-
-    private static T Find<T>(Control root, Func<T, bool>? match = null) where T : Control => All(root).OfType<T>().First(match ?? (_ => true));
-
-    // What the user's click, key or mouse raises on the control.
-    private static void Raise(Control c, string what, EventArgs e) =>
-        typeof(Control).GetMethod(what, BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(c, new object[] { e });
-
-    private static void Click(MarkupForm form, string tip) => Raise(Find<GlyphButton>(form, b => b.Tip == tip), "OnClick", EventArgs.Empty);
+    private static void Click(MarkupForm form, string tip) => Ui.Click(Find<GlyphButton>(form, b => b.Tip == tip));
 
     private static void Press(Control c, string what, int x, int y) => Raise(c, what, new MouseEventArgs(MouseButtons.Left, 1, x, y, 0));
 
@@ -109,23 +50,23 @@ public class MarkupTests
     {
         using var request = new HttpRequestMessage(HttpMethod.Get, TzApi.BaseUrl + path);
         request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", account.Token);
-        using var response = Run(Http.SendAsync(request));
-        return JsonDocument.Parse(Run(response.Content.ReadAsStringAsync())).RootElement.GetProperty("data").Clone();
+        using var response = Wait(Http.SendAsync(request));
+        return JsonDocument.Parse(Wait(response.Content.ReadAsStringAsync())).RootElement.GetProperty("data").Clone();
     }
 
     /// <summary>
     /// The desk signed in as the account with its strategy picked, once its poll has brought the
     /// strategy and the live session in; the markup window reads both from it.
     /// </summary>
-    private static void WithDesk(Action<AccountStore, int, int> job) => OnUiThread(() =>
+    private static void WithDesk(Action<AccountStore, int, int> job) => On(() =>
     {
-        AccountStore account = Run(StubApi.NewAccountAsync()).Store;
-        Run(TzApi.SaveStrategyAsync(account, "Breakout", new[] { "Wait for the close" }));
-        int strategyId = Run(TzApi.FetchAsync(account)).StrategyId;
-        int sessionId = Run(TzApi.StartDeskSessionAsync(account, strategyId));
+        AccountStore account = Wait(StubApi.NewAccountAsync()).Store;
+        Wait(TzApi.SaveStrategyAsync(account, "Breakout", new[] { "Wait for the close" }));
+        int strategyId = Wait(TzApi.FetchAsync(account)).StrategyId;
+        int sessionId = Wait(TzApi.StartDeskSessionAsync(account, strategyId));
         account.Save();
         StrategyPick.Save(strategyId);
-        var desk = new HudForm();
+        var desk = Desk();
         try
         {
             Assert.True(PumpUntil(() => desk.CurrentStrategyId == strategyId && HudForm.ActiveSessionId == sessionId));
@@ -135,8 +76,7 @@ public class MarkupTests
         {
             // A poll still under way would set the entitlement and ad policy in later tests.
             PumpUntil(() => !(bool)typeof(HudForm).GetField("_polling", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(desk));
-            desk.ExitApp();
-            desk.Dispose();
+            Exit(desk);
             SnipController.BindHud(null);
             File.Delete(AccountStore.FilePath);
         }
@@ -151,9 +91,9 @@ public class MarkupTests
         Assert.True(PumpUntil(() => form.IsDisposed));
         var chart = Assert.Single(Data(account, "pvt/sessionControl/getActiveSession").GetProperty("session").GetProperty("charts").EnumerateArray());
         Assert.Equal("before", chart.GetProperty("slot").GetString());
-        Assert.NotEmpty(InkedRows(Run(Http.GetByteArrayAsync(chart.GetProperty("url").GetString()))));
+        Assert.NotEmpty(InkedRows(Wait(Http.GetByteArrayAsync(chart.GetProperty("url").GetString()))));
 
-        long tradeId = Run(TzApi.LogSessionTradeAsync(account, new DeskSessionTradeDraft { Outcome = "win", Followed = true }));
+        long tradeId = Wait(TzApi.LogSessionTradeAsync(account, new DeskSessionTradeDraft { Outcome = "win", Followed = true }));
         form = Markup();
         DrawArrow(form);
         var slot = Find<ChartSlotPick>(form);
@@ -177,15 +117,15 @@ public class MarkupTests
 
         var local = File.ReadAllBytes(Path.Combine(SetupShots.Dir, strategyId + ".png"));
         Assert.NotEmpty(InkedRows(local));
-        var strategy = Run(TzApi.FetchAsync(account)).Strategies.Single(s => s.Id == strategyId);
-        Assert.Equal(local, Run(TzApi.DownloadPngAsync(strategy.SetupChartUrl)));
+        var strategy = Wait(TzApi.FetchAsync(account)).Strategies.Single(s => s.Id == strategyId);
+        Assert.Equal(local, Wait(TzApi.DownloadPngAsync(strategy.SetupChartUrl)));
         // The server's stamp replaced the pending marker, so the next pull keeps the local copy.
         var stamp = File.ReadAllText(Path.Combine(SetupShots.Dir, strategyId + ".png.at"));
         Assert.Equal(DateTime.Parse(strategy.SetupChartAt, CultureInfo.InvariantCulture).ToUniversalTime(), DateTime.Parse(stamp, CultureInfo.InvariantCulture).ToUniversalTime());
     });
 
     [Fact]
-    public void SavingOnThisPcWritesTheGalleryUntilAnUnlinkedInstallIsPastItsGraceDays()
+    public void SavingOnThisPcWritesTheGalleryUntilAnUnlinkedInstallIsPastItsGraceDays() => On(() =>
     {
         var shots = Path.Combine(CloudShots.Root, "shots");
         if (Directory.Exists(shots)) Directory.Delete(shots, true);
@@ -210,10 +150,10 @@ public class MarkupTests
             form.Close();
         }
         finally { File.Delete(AccountStore.FilePath); }
-    }
+    });
 
     [Fact]
-    public void UndoTakesTheLastMarkAndAttachAfterGetsTheRenderedPng()
+    public void UndoTakesTheLastMarkAndAttachAfterGetsTheRenderedPng() => On(() =>
     {
         byte[]? attached = null;
         var form = Markup(png => attached = png);
@@ -228,5 +168,5 @@ public class MarkupTests
         Assert.NotEmpty(rows);
         // Only the first arrow, across the middle, is left.
         Assert.All(rows, y => Assert.InRange(y, 120 - 10, 120 + 10));
-    }
+    });
 }

@@ -1,7 +1,7 @@
-using System.Diagnostics;
 using System.Net.Http.Headers;
 using System.Reflection;
 using System.Text.Json;
+using static LorlaLor.Companion.Tests.Ui;
 
 namespace LorlaLor.Companion.Tests;
 
@@ -9,59 +9,18 @@ namespace LorlaLor.Companion.Tests;
 // API stand-in.
 public class SidePanelTests
 {
-    private static IEnumerable<Control> All(Control root) => root.Controls.Cast<Control>().SelectMany(c => All(c).Prepend(c));
-
-    private static T Find<T>(Control root, Func<T, bool> match) where T : Control => All(root).OfType<T>().FirstOrDefault(match);
-
     private static BrandButton Button(Control root, string label) => Find<BrandButton>(root, b => b.Label == label);
-
-    // What a user's click raises.
-    private static void Click(Control c) =>
-        typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(c, new object[] { EventArgs.Empty });
-
-    private static bool PumpUntil(Func<bool> done, int ms = 10_000)
-    {
-        var clock = Stopwatch.StartNew();
-        while (!done() && clock.ElapsedMilliseconds < ms)
-        {
-            Application.DoEvents();
-            (SynchronizationContext.Current as UiQueue)?.Run();
-            Thread.Sleep(10);
-        }
-        return done();
-    }
 
     // Calls to the stand-in made off the UI thread, so their awaits don't wait on it.
     private static T Net<T>(Func<Task<T>> call) => Task.Run(call).GetAwaiter().GetResult();
 
-    // The UI thread's await queue, run by PumpUntil: the forms' awaits come back to the test's thread
-    // as they would to the desk's message loop. (Mono's own context posts to the thread that first
-    // made one, which may be another test's.)
-    private sealed class UiQueue : SynchronizationContext
+    // A desk as Main starts it, on the UI thread.
+    private static void OnDesk(Action<HudForm> body) => On(() =>
     {
-        private readonly System.Collections.Concurrent.ConcurrentQueue<(SendOrPostCallback Call, object State)> _posted = new();
-        public override void Post(SendOrPostCallback d, object state) => _posted.Enqueue((d, state));
-        public void Run()
-        {
-            while (_posted.TryDequeue(out var next)) next.Call(next.State);
-        }
-    }
-
-    // A desk as Main starts it.
-    private static void OnDesk(Action<HudForm> body)
-    {
-        var before = SynchronizationContext.Current;
-        WindowsFormsSynchronizationContext.AutoInstall = false;
-        SynchronizationContext.SetSynchronizationContext(new UiQueue());
-        using var hud = new HudForm();
+        var hud = Desk();
         try { body(hud); }
-        finally
-        {
-            hud.ExitApp();
-            SynchronizationContext.SetSynchronizationContext(before);
-            WindowsFormsSynchronizationContext.AutoInstall = true;
-        }
-    }
+        finally { Exit(hud); }
+    });
 
     private static async Task<JsonElement> LastTradeAsync(AccountStore account)
     {

@@ -1,5 +1,5 @@
-using System.Diagnostics;
 using System.Reflection;
+using static LorlaLor.Companion.Tests.Ui;
 
 namespace LorlaLor.Companion.Tests;
 
@@ -7,36 +7,7 @@ namespace LorlaLor.Companion.Tests;
 [Collection("StubApi")]
 public class TrialAskTests
 {
-    private static IEnumerable<Control> All(Control root) => root.Controls.Cast<Control>().SelectMany(c => All(c).Prepend(c));
-
-    // What a user's click on the control raises.
-    private static void Click(Control c) =>
-        typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(c, new object[] { EventArgs.Empty });
-
     private static object Prop(object o, string name) => o.GetType().GetProperty(name)!.GetValue(o);
-
-    /// <summary>
-    /// The desk's await continuations, run on this thread by PumpUntil as its message loop would
-    /// (Mono's own WinForms context posts them to whichever thread first used it).
-    /// </summary>
-    private sealed class Loop : SynchronizationContext
-    {
-        private readonly System.Collections.Concurrent.ConcurrentQueue<(SendOrPostCallback, object)> _work = new();
-        public override void Post(SendOrPostCallback d, object state) => _work.Enqueue((d, state));
-        public void Run() { while (_work.TryDequeue(out var w)) w.Item1(w.Item2); }
-    }
-
-    private static bool PumpUntil(Func<bool> done, int ms)
-    {
-        var clock = Stopwatch.StartNew();
-        while (!done() && clock.ElapsedMilliseconds < ms)
-        {
-            (SynchronizationContext.Current as Loop)?.Run();
-            Application.DoEvents();
-            Thread.Sleep(20);
-        }
-        return done();
-    }
 
     // The API calls run off this thread, so none of their continuations wait on it.
     private static T Sync<T>(Func<Task<T>> call) => Task.Run(call).GetAwaiter().GetResult();
@@ -54,7 +25,7 @@ public class TrialAskTests
     }
 
     [Fact]
-    public void EachMissionDayOpensItsPromptOnceADayAndZenNone()
+    public void EachMissionDayOpensItsPromptOnceADayAndZenNone() => On(() =>
     {
         StubAccount trader = Sync(() => StubApi.NewAccountAsync());
         using var hud = new Form();
@@ -72,10 +43,10 @@ public class TrialAskTests
         TrialWeekStore.Save(new TrialWeekState());
         Assert.Equal("", Hooks(hud, trader.Store));
         Assert.Equal("", TrialWeekStore.Load().HardAskDay);
-    }
+    });
 
     [Fact]
-    public void TheChecklistFollowsTheWeeksStepsAndGoesOnceTheyAreDone()
+    public void TheChecklistFollowsTheWeeksStepsAndGoesOnceTheyAreDone() => On(() =>
     {
         DeskEntitlement.Set(linked: true, isTrial: true, isZen: false, missionDay: 2);
         TrialWeekStore.Save(new TrialWeekState { DockDone = true, ShotDone = true, ChecklistShownDay = DateTime.Now.ToString("yyyy-MM-dd") });
@@ -95,7 +66,7 @@ public class TrialAskTests
         Week1ChecklistForm.CloseActive();
         TrialAskController.OpenChecklist(hud, new AccountStore(), null, null, null, null, null);
         Assert.False(Week1ChecklistForm.IsActive);
-    }
+    });
 
     [Fact]
     public void ANewAccountAddsItsFirstRulesOnThisPcAndTheDeskShowsThem()
@@ -104,41 +75,38 @@ public class TrialAskTests
         trader.Store.Save();
         HudPlacement.Save(HudPlacement.DefaultAnchor(), false, true, 0, 0, true, true, false, false, true);
         TrialWeekStore.Save(new TrialWeekState());
-        var outer = SynchronizationContext.Current;
-        WindowsFormsSynchronizationContext.AutoInstall = false;
-        SynchronizationContext.SetSynchronizationContext(new Loop());
-        var hud = new HudForm();
-        var asked = 0;
-        // Types the rules into the first dialog and leaves any later one for later.
-        using var typist = new System.Windows.Forms.Timer { Interval = 100 };
-        typist.Tick += (_, _) =>
+        On(() =>
         {
-            if (Application.OpenForms.OfType<FirstRuleForm>().FirstOrDefault(f => f.Visible) is not { } form) return;
-            if (++asked == 1) All(form).OfType<TextBox>().Single(t => t.Multiline).Text = "wait for the close\r\nRetest\r\nretest";
-            Click(All(form).OfType<BrandButton>().Single(b => b.Label == (asked == 1 ? "SAVE RULES" : "LATER")));
-        };
-        try
-        {
-            hud.Show();
-            typist.Start();
-            // Mission day 1: the first poll opens the checklist, and its rules step opens the dialog.
-            Assert.True(PumpUntil(() => Week1ChecklistForm.IsActive, 15000));
-            var list = Application.OpenForms.OfType<Week1ChecklistForm>().Single(f => f.Visible);
-            Click(All(list).Single(c => c.GetType().Name == "GiftStepPanel" && (string)Prop(c, "Title") == "Sign in + add a rule"));
-            Assert.True(PumpUntil(() => All(hud).OfType<RuleToggle>().Any(), 15000));
-            Assert.Equal(new[] { "WAIT FOR THE CLOSE", "RETEST" }, All(hud).OfType<RuleToggle>().Select(t => t.Text));
+            var hud = Desk();
+            var asked = 0;
+            // Types the rules into the first dialog and leaves any later one for later.
+            using var typist = new System.Windows.Forms.Timer { Interval = 100 };
+            typist.Tick += (_, _) =>
+            {
+                if (Application.OpenForms.OfType<FirstRuleForm>().FirstOrDefault(f => f.Visible) is not { } form) return;
+                if (++asked == 1) All(form).OfType<TextBox>().Single(t => t.Multiline).Text = "wait for the close\r\nRetest\r\nretest";
+                Click(All(form).OfType<BrandButton>().Single(b => b.Label == (asked == 1 ? "SAVE RULES" : "LATER")));
+            };
+            try
+            {
+                typist.Start();
+                // Mission day 1: the first poll opens the checklist, and its rules step opens the dialog.
+                Assert.True(PumpUntil(() => Week1ChecklistForm.IsActive, 15000));
+                var list = Application.OpenForms.OfType<Week1ChecklistForm>().Single(f => f.Visible);
+                Click(All(list).Single(c => c.GetType().Name == "GiftStepPanel" && (string)Prop(c, "Title") == "Sign in + add a rule"));
+                Assert.True(PumpUntil(() => All(hud).OfType<RuleToggle>().Any(), 15000));
+                Assert.Equal(new[] { "WAIT FOR THE CLOSE", "RETEST" }, All(hud).OfType<RuleToggle>().Select(t => t.Text));
 
-            // With a strategy, adding rules goes to the browser.
-            typeof(HudForm).GetMethod("OpenDeskRules", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(hud, null);
-            PumpUntil(() => false, 500);
-            Assert.Equal(1, asked);
-        }
-        finally
-        {
-            hud.ExitApp();
-            File.Delete(AccountStore.FilePath);
-            SynchronizationContext.SetSynchronizationContext(outer);
-            WindowsFormsSynchronizationContext.AutoInstall = true;
-        }
+                // With a strategy, adding rules goes to the browser.
+                typeof(HudForm).GetMethod("OpenDeskRules", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(hud, null);
+                PumpUntil(() => false, 500);
+                Assert.Equal(1, asked);
+            }
+            finally
+            {
+                Exit(hud);
+                File.Delete(AccountStore.FilePath);
+            }
+        });
     }
 }

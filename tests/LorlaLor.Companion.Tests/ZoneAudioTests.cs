@@ -1,14 +1,11 @@
 using System.Diagnostics;
-using System.Reflection;
 using NAudio.Wave;
+using static LorlaLor.Companion.Tests.Ui;
 
 namespace LorlaLor.Companion.Tests;
 
-public class ZoneAudioTests : IDisposable
+public class ZoneAudioTests
 {
-    // OpenZone turns it off for its desk.
-    public void Dispose() => WindowsFormsSynchronizationContext.AutoInstall = true;
-
     // A short tone of the given peak, 16-bit mono, as the microphone or a take would hold it.
     private static string Tone(string path, float peak, double seconds = 0.3)
     {
@@ -38,47 +35,11 @@ public class ZoneAudioTests : IDisposable
         Assert.InRange(Peak(path), 0.91f, 0.93f);
     }
 
-    private static IEnumerable<Control> All(Control root) => root.Controls.Cast<Control>().SelectMany(c => All(c).Prepend(c));
+    private static void DoubleClick(Control c) => Raise(c, "OnDoubleClick", EventArgs.Empty);
 
-    private static T Find<T>(Control root, Func<T, bool> match) where T : Control => All(root).OfType<T>().FirstOrDefault(match);
-
-    // What a user's click (or double-click) on the control raises.
-    private static void Click(Control c, string what = "OnClick") =>
-        typeof(Control).GetMethod(what, BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(c, new object[] { EventArgs.Empty });
-
-    /// <summary>
-    /// The desk's UI thread: what the code posts to it runs on the test's thread, in PumpUntil. Mono's
-    /// WinForms context, which new controls would install, posts to whichever thread first made it.
-    /// </summary>
-    private sealed class DeskThread : SynchronizationContext
-    {
-        private readonly System.Collections.Concurrent.ConcurrentQueue<(SendOrPostCallback, object?)> _posted = new();
-
-        public override void Post(SendOrPostCallback d, object? state) => _posted.Enqueue((d, state));
-
-        public void Run()
-        {
-            while (_posted.TryDequeue(out var next)) next.Item1(next.Item2);
-        }
-    }
-
-    private static bool PumpUntil(Func<bool> done, int ms)
-    {
-        var clock = Stopwatch.StartNew();
-        while (!done() && clock.ElapsedMilliseconds < ms)
-        {
-            (SynchronizationContext.Current as DeskThread)?.Run();
-            Application.DoEvents();
-            Thread.Sleep(10);
-        }
-        return done();
-    }
-
-    /// <summary>The zone panel, open on a desk shown on the test's thread.</summary>
+    /// <summary>The zone panel, open on a desk shown on the UI thread.</summary>
     private static ZonePanel OpenZone(AccountStore account, ZoneAudioPlayer player)
     {
-        WindowsFormsSynchronizationContext.AutoInstall = false;
-        SynchronizationContext.SetSynchronizationContext(new DeskThread());
         var desk = new Form();
         var zone = new ZonePanel(account, player) { Width = 204 };
         desk.Controls.Add(zone);
@@ -88,7 +49,7 @@ public class ZoneAudioTests : IDisposable
     }
 
     [Fact]
-    public void TakeRecordedInTheStudioIsListedUnderMinePlayedAndDeleted()
+    public void TakeRecordedInTheStudioIsListedUnderMinePlayedAndDeleted() => On(() =>
     {
         Environment.SetEnvironmentVariable("LORLALOR_MIC", Tone(Path.GetTempFileName() + ".wav", 0.1f, 0.2));
         DeskEntitlement.Set(linked: true, isTrial: false, isZen: true);
@@ -99,9 +60,6 @@ public class ZoneAudioTests : IDisposable
         Click(Find<Label>(zone, l => l.Text == "RECORD NEW"));
 
         var studio = Application.OpenForms.OfType<RecordingStudioForm>().Single();
-        // The capture reports its end on the thread it ran on: Mono's WinForms context would post it
-        // to the first thread that used WinForms, which need not be this one.
-        SynchronizationContext.SetSynchronizationContext(null);
         Click(Find<BrandButton>(studio, b => b.Label == "RECORD"));
         PumpUntil(() => false, 300);
         Click(Find<BrandButton>(studio, b => b.Label == "STOP"));
@@ -112,7 +70,7 @@ public class ZoneAudioTests : IDisposable
 
         var list = Find<ListBox>(zone, _ => true);
         Assert.Equal(new object[] { "Breathe" }, list.Items.Cast<object>());
-        Click(list, "OnDoubleClick");
+        DoubleClick(list);
         Assert.True(PumpUntil(() => player.IsPlaying, 2000));
         // The mic's quiet tone, boosted as it came in and brought up to the peak once stopped.
         Assert.InRange(Peak(player.Current!.Value.TrackKey), 0.91f, 0.93f);
@@ -122,7 +80,7 @@ public class ZoneAudioTests : IDisposable
         PersonalRecordings.Delete(take.Id);
         Click(Find<Label>(zone, l => l.Text == "MINE"));
         Assert.Empty(list.Items);
-    }
+    });
 
     [Fact]
     public async Task CatalogTrackPlaysLoopsAtItsEndThenStopsThereOnce()
@@ -150,7 +108,7 @@ public class ZoneAudioTests : IDisposable
     }
 
     [Fact]
-    public void LockedTrackOrTabRaisesTheUpsellInsteadOfPlaying()
+    public void LockedTrackOrTabRaisesTheUpsellInsteadOfPlaying() => On(() =>
     {
         var stub = Task.Run(() => StubApi.NewAccountAsync(missionDay: 2)).Result;
         Task.Run(() => TzApi.FetchBrandAsync(stub.Store)).Wait();
@@ -164,7 +122,7 @@ public class ZoneAudioTests : IDisposable
         Click(Find<Label>(zone, l => l.Text.StartsWith("REWIRE")));
         var list = Find<ListBox>(zone, _ => true);
         Assert.True(PumpUntil(() => list.Items.Count > 0, 5000));
-        Click(list, "OnDoubleClick");
+        DoubleClick(list);
         PumpUntil(() => player.IsPlaying, 300);
         Assert.Equal((1, false), (upsells, player.IsPlaying));
 
@@ -173,5 +131,5 @@ public class ZoneAudioTests : IDisposable
         Task.Run(() => TzApi.FetchBrandAsync(stub.Store)).Wait();
         Click(Find<Label>(zone, l => l.Text.StartsWith("ZONE")));
         Assert.Equal(2, upsells);
-    }
+    });
 }
