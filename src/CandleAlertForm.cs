@@ -6,17 +6,12 @@ namespace LorlaLor.Companion;
 
 // Candle-close alerts beside the desk: on or off, the timeframe, how long before the close to warn,
 // and the chart's clock matched at a candle close, with the countdown to the next close on that clock.
-internal sealed class CandleAlertForm : Form
+internal sealed class CandleAlertForm : DeskSidePanel
 {
-    /// <summary>The one alert form on screen; cleared on close only while it still points at the closing form.</summary>
-    private static CandleAlertForm? _open;
-
-    private readonly HudForm _hud;
     private readonly AccountStore _account;
     private readonly int? _sessionId;
     private readonly Action<CandleAlertPrefs> _onSaved;
     private readonly CandleAlertPrefs _prefs = CandleAlertPrefs.Load();
-    private readonly Font _caption = new("Segoe UI", 7f, FontStyle.Bold);
     private readonly BrandButton[] _onOff;
     private readonly BrandButton[] _timeframes;
     private readonly Panel _leads;
@@ -25,39 +20,16 @@ internal sealed class CandleAlertForm : Form
     private readonly Label _match;
     private readonly Label _status;
     private readonly System.Windows.Forms.Timer _tick = new() { Interval = 1000 };
-    private HudSideDock? _dock;
     private bool _busy;
 
     private CandleAlertForm(HudForm hud, AccountStore account, int? sessionId, Action<CandleAlertPrefs> onSaved)
+        : base(hud, "Candle alerts", "CANDLE ALERTS", 320)
     {
-        _hud = hud;
         _account = account;
         _sessionId = sessionId;
         _onSaved = onSaved;
 
-        Text = "Candle alerts";
-        FormBorderStyle = FormBorderStyle.None;
-        StartPosition = FormStartPosition.Manual;
-        ShowInTaskbar = false;
-        TopMost = false;
         ClientSize = new Size(320, 400);
-        BackColor = SpikeBrand.Bg;
-        ForeColor = SpikeBrand.Text;
-        Font = TzFonts.R;
-        KeyPreview = true;
-        DoubleBuffered = true;
-
-        Controls.Add(new Label
-        {
-            Text = "CANDLE ALERTS",
-            Font = new Font("Segoe UI", 14f, FontStyle.Bold),
-            ForeColor = SpikeBrand.Accent,
-            BackColor = SpikeBrand.Bg,
-            Bounds = new Rectangle(20, 14, 240, 28),
-        });
-        var close = new BrandButton("X", false) { Bounds = new Rectangle(272, 16, 28, 24) };
-        close.Click += (_, _) => Close();
-        Controls.Add(close);
 
         Caption("ALERTS", 50);
         _onOff = Chips(new[] { "ON", "OFF" }, 66, 60, _ => { });
@@ -114,32 +86,13 @@ internal sealed class CandleAlertForm : Form
         ShowPicks();
     }
 
-    /// <summary>True only while the tracked form is both undisposed and visible.</summary>
-    public static bool IsActive => _open is { IsDisposed: false, Visible: true };
+    public static bool IsActive => IsShowing<CandleAlertForm>();
 
     public static void ShowNear(HudForm hud, AccountStore account, int? sessionId, Action<CandleAlertPrefs> onSaved)
     {
         // One side panel at a time: an open log form or an earlier alert form gives way.
-        LogTradeForm.CloseActive();
         CloseActive();
-        var form = new CandleAlertForm(hud, account, sessionId, onSaved);
-        _open = form;
-        hud.SuspendForSidePanel();
-        hud.VisibleChanged += form.OnHudVisibleChanged;
-        form._dock = HudSideDock.Attach(form, hud);
-        form.Show(hud);
-    }
-
-    public static void CloseActive()
-    {
-        var prior = _open;
-        if (prior is null || prior.IsDisposed)
-        {
-            _open = null;
-            return;
-        }
-        try { prior.Close(); }
-        catch { _open = null; }
+        new CandleAlertForm(hud, account, sessionId, onSaved).ShowBesideDesk();
     }
 
     private async Task SaveAsync()
@@ -206,7 +159,7 @@ internal sealed class CandleAlertForm : Form
     }
 
     private void Caption(string text, int y) =>
-        Controls.Add(new Label { Text = text, Font = _caption, ForeColor = SpikeBrand.Muted, BackColor = SpikeBrand.Bg, Bounds = new Rectangle(20, y, 280, 14) });
+        Controls.Add(new Label { Text = text, Font = CaptionFont, ForeColor = SpikeBrand.Muted, BackColor = SpikeBrand.Bg, Bounds = new Rectangle(20, y, 280, 14) });
 
     /// <summary>A row of chips at y of which one is picked at a time.</summary>
     private BrandButton[] Chips(IEnumerable<string> labels, int y, int width, Action<int> onPick)
@@ -225,55 +178,15 @@ internal sealed class CandleAlertForm : Form
         return chips;
     }
 
-    private void OnHudVisibleChanged(object? sender, EventArgs e)
-    {
-        if (!_hud.Visible && !IsDisposed) Close();
-    }
-
     protected override void OnFormClosed(FormClosedEventArgs e)
     {
         _tick.Stop();
-        _dock?.Dispose();
-        _dock = null;
-        _hud.VisibleChanged -= OnHudVisibleChanged;
-        _hud.ResumeForSidePanel();
-        if (ReferenceEquals(_open, this)) _open = null;
         base.OnFormClosed(e);
     }
 
     protected override void Dispose(bool disposing)
     {
-        if (disposing)
-        {
-            _tick.Dispose();
-            _caption.Dispose();
-        }
+        if (disposing) _tick.Dispose();
         base.Dispose(disposing);
-    }
-
-    protected override void OnHandleCreated(EventArgs e)
-    {
-        base.OnHandleCreated(e);
-        using var path = TzChrome.Path(0, 0, Width, Height, 12);
-        Region = new Region(path);
-    }
-
-    protected override bool ProcessCmdKey(ref Message msg, Keys keyData)
-    {
-        if (keyData == Keys.Escape)
-        {
-            Close();
-            return true;
-        }
-        return base.ProcessCmdKey(ref msg, keyData);
-    }
-
-    protected override void OnPaint(PaintEventArgs e)
-    {
-        base.OnPaint(e);
-        e.Graphics.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
-        using var path = TzChrome.Path(1, 1, Width - 3, Height - 3, 12);
-        using var pen = new Pen(SpikeBrand.Accent, 1.2f);
-        e.Graphics.DrawPath(pen, path);
     }
 }

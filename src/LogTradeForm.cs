@@ -8,7 +8,7 @@ namespace LorlaLor.Companion;
 // LOG TRADE beside the desk: one trade into the live session — outcome, rules kept or broken and what
 // broke, market, direction, tags, R, notes, the strategy and the rules ticked on the desk, and a chart
 // shot taken from the screen.
-internal sealed class LogTradeForm : Form
+internal sealed class LogTradeForm : DeskSidePanel
 {
     /// <summary>What broke when the rules did: the leaks the zone's FIX tab answers.</summary>
     private static readonly string[] Leaks = { "FOMO", "REVENGE", "HESITATION", "OVERTRADING", "TILT" };
@@ -16,17 +16,12 @@ internal sealed class LogTradeForm : Form
     /// <summary>Width of every row inside the 20 px margins.</summary>
     private const int RowW = 300;
 
-    /// <summary>The one log form on screen; cleared on close only while it still points at the closing form.</summary>
-    private static LogTradeForm? _open;
-
-    private readonly HudForm _hud;
     private readonly AccountStore _account;
     private readonly IReadOnlyList<StrategyOption> _strategies;
     private readonly int _deskStrategyId;
     private readonly IReadOnlyList<string> _confirmed;
     private readonly IReadOnlyList<string> _skipped;
     private readonly Action _onLogged;
-    private readonly Font _caption = new("Segoe UI", 7f, FontStyle.Bold);
     private readonly List<Panel> _rows = new();
     private readonly Panel _leakRow;
     private readonly Panel _tagRow;
@@ -42,7 +37,6 @@ internal sealed class LogTradeForm : Form
     private readonly ChartSlotPick _slot = new();
     private readonly HashSet<string> _tags = new(StringComparer.OrdinalIgnoreCase);
     private ContextMenuStrip? _strategyMenu;
-    private HudSideDock? _dock;
     private int _strategyId;
     private string _outcome = "", _direction = "", _leak = "";
     private bool _followed;
@@ -51,8 +45,8 @@ internal sealed class LogTradeForm : Form
 
     private LogTradeForm(HudForm hud, AccountStore account, IReadOnlyList<StrategyOption> strategies, int strategyId,
         IReadOnlyList<string> confirmedRules, IReadOnlyList<string> skippedRules, Action onLogged)
+        : base(hud, "Log trade", "LOG TRADE", 340)
     {
-        _hud = hud;
         _account = account;
         _strategies = strategies ?? Array.Empty<StrategyOption>();
         _strategyId = _deskStrategyId = strategyId;
@@ -61,29 +55,6 @@ internal sealed class LogTradeForm : Form
         _onLogged = onLogged;
         // A rule ticked as broken on the desk starts the form on BROKE.
         _followed = _skipped.Count == 0;
-
-        Text = "Log trade";
-        FormBorderStyle = FormBorderStyle.None;
-        StartPosition = FormStartPosition.Manual;
-        ShowInTaskbar = false;
-        TopMost = false;
-        BackColor = SpikeBrand.Bg;
-        ForeColor = SpikeBrand.Text;
-        Font = TzFonts.R;
-        KeyPreview = true;
-        DoubleBuffered = true;
-
-        Controls.Add(new Label
-        {
-            Text = "LOG TRADE",
-            Font = new Font("Segoe UI", 14f, FontStyle.Bold),
-            ForeColor = SpikeBrand.Accent,
-            BackColor = SpikeBrand.Bg,
-            Bounds = new Rectangle(20, 14, 240, 28),
-        });
-        var close = new BrandButton("X", false) { Bounds = new Rectangle(292, 16, 28, 24) };
-        close.Click += (_, _) => Close();
-        Controls.Add(close);
 
         _strategy = new BrandButton("", false) { Size = new Size(RowW, 26) };
         _strategy.Click += (_, _) => ShowStrategyMenu();
@@ -121,7 +92,7 @@ internal sealed class LogTradeForm : Form
         Row("R (OPTIONAL) · NOTES", _r, _notes);
 
         _attach = new BrandButton("ATTACH CHART", false) { Size = new Size(RowW - _slot.Width - 6, 26) };
-        _attach.Click += (_, _) => SnipController.BeginForTradeAfter(_hud, this, AttachChart);
+        _attach.Click += (_, _) => SnipController.BeginForTradeAfter(Hud, this, AttachChart);
         Row("CHART", _slot, _attach);
 
         _log = new BrandButton("LOG", true) { Size = new Size(140, 34) };
@@ -133,34 +104,16 @@ internal sealed class LogTradeForm : Form
         Stack();
     }
 
-    /// <summary>True only while the tracked form is both undisposed and visible.</summary>
-    public static bool IsActive => _open is { IsDisposed: false, Visible: true };
+    public static bool IsActive => IsShowing<LogTradeForm>();
 
     public static void ShowNear(HudForm hud, AccountStore account, IReadOnlyList<StrategyOption> strategies, int strategyId,
         IReadOnlyList<string> confirmedRules, IReadOnlyList<string> skippedRules, Action onLogged)
     {
         // One side panel at a time: an open candle form or an earlier log gives way.
-        CandleAlertForm.CloseActive();
         CloseActive();
         var form = new LogTradeForm(hud, account, strategies, strategyId, confirmedRules, skippedRules, onLogged);
-        _open = form;
-        hud.SuspendForSidePanel();
-        hud.VisibleChanged += form.OnHudVisibleChanged;
-        form._dock = HudSideDock.Attach(form, hud);
-        form.Show(hud);
+        form.ShowBesideDesk();
         _ = form.LoadTagsAsync();
-    }
-
-    public static void CloseActive()
-    {
-        var prior = _open;
-        if (prior is null || prior.IsDisposed)
-        {
-            _open = null;
-            return;
-        }
-        try { prior.Close(); }
-        catch { _open = null; }
     }
 
     /// <summary>The markup hands the marked-up chart back here; it goes up with the trade.</summary>
@@ -171,27 +124,13 @@ internal sealed class LogTradeForm : Form
         _attach.SetLabel("CHART ATTACHED ✓");
     }
 
-    private void OnHudVisibleChanged(object? sender, EventArgs e)
-    {
-        // A snip hides the desk and this form and brings both back; any other hide closes it.
-        if (!_hud.Visible && !SnipController.IsSnipping && !IsDisposed) Close();
-    }
+    // A snip hides the desk and this form and brings both back; any other hide closes it.
+    protected override bool StaysWhileDeskHidden => SnipController.IsSnipping;
 
     protected override void OnFormClosed(FormClosedEventArgs e)
     {
-        _dock?.Dispose();
-        _dock = null;
         _strategyMenu?.Dispose();
-        _hud.VisibleChanged -= OnHudVisibleChanged;
-        _hud.ResumeForSidePanel();
-        if (ReferenceEquals(_open, this)) _open = null;
         base.OnFormClosed(e);
-    }
-
-    protected override void Dispose(bool disposing)
-    {
-        if (disposing) _caption.Dispose();
-        base.Dispose(disposing);
     }
 
     private async Task LoadTagsAsync()
@@ -256,7 +195,7 @@ internal sealed class LogTradeForm : Form
             // Closed first, so the desk is resumed when it tells the trade.
             Close();
             _onLogged?.Invoke();
-            if (chartFault is not null) _hud.SetStatus(chartFault, 5000, SpikeBrand.Danger);
+            if (chartFault is not null) Hud.SetStatus(chartFault, 5000, SpikeBrand.Danger);
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or InvalidOperationException or JsonException)
         {
@@ -359,7 +298,7 @@ internal sealed class LogTradeForm : Form
     {
         while (row.Controls.Count > 0) { var old = row.Controls[0]; row.Controls.RemoveAt(0); old.Dispose(); }
         if (caption is not null)
-            row.Controls.Add(new Label { Text = caption, Font = _caption, ForeColor = SpikeBrand.Muted, BackColor = SpikeBrand.Bg, Bounds = new Rectangle(0, 0, RowW, 14) });
+            row.Controls.Add(new Label { Text = caption, Font = CaptionFont, ForeColor = SpikeBrand.Muted, BackColor = SpikeBrand.Bg, Bounds = new Rectangle(0, 0, RowW, 14) });
         int x = 0, y = caption is null ? 0 : 16, line = 0;
         foreach (var c in content)
         {
@@ -390,46 +329,5 @@ internal sealed class LogTradeForm : Form
             y += row.Height;
         }
         ClientSize = new Size(340, y + 6);
-    }
-
-    // The rounded shape follows the height, which changes with the rows shown.
-    protected override void OnSizeChanged(EventArgs e)
-    {
-        base.OnSizeChanged(e);
-        if (IsHandleCreated) Shape();
-    }
-
-    protected override void OnHandleCreated(EventArgs e)
-    {
-        base.OnHandleCreated(e);
-        Shape();
-    }
-
-    private void Shape()
-    {
-        using var path = TzChrome.Path(0, 0, Width, Height, 12);
-        var old = Region;
-        Region = new Region(path);
-        old?.Dispose();
-        Invalidate();
-    }
-
-    protected override bool ProcessCmdKey(ref Message msg, Keys keyData)
-    {
-        if (keyData == Keys.Escape)
-        {
-            Close();
-            return true;
-        }
-        return base.ProcessCmdKey(ref msg, keyData);
-    }
-
-    protected override void OnPaint(PaintEventArgs e)
-    {
-        base.OnPaint(e);
-        e.Graphics.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
-        using var path = TzChrome.Path(1, 1, Width - 3, Height - 3, 12);
-        using var pen = new Pen(SpikeBrand.Accent, 1.2f);
-        e.Graphics.DrawPath(pen, path);
     }
 }
