@@ -235,7 +235,8 @@ internal static class CompanionHandoffServer
         if (string.IsNullOrWhiteSpace(origin)) return true;
         if (!Uri.TryCreate(origin, UriKind.Absolute, out var uri)) return false;
         var host = uri.Host;
-        return host.Equals("desk.example", StringComparison.OrdinalIgnoreCase)
+        return host.Equals("lorlalor.example", StringComparison.OrdinalIgnoreCase)
+            || host.Equals("desk.example", StringComparison.OrdinalIgnoreCase)
             || host.Equals("www.desk.example", StringComparison.OrdinalIgnoreCase)
             || host.EndsWith(".desk.example", StringComparison.OrdinalIgnoreCase)
             || host.EndsWith(".pages.dev", StringComparison.OrdinalIgnoreCase)

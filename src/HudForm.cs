@@ -1518,6 +1518,7 @@ internal sealed class HudForm : Form
             // hides the desk.
             _welcomePin = false;
             _pinned = false;
+            PaintPin();
             PersistPlacement();
             SetStatus("Chart open - Companion will meet you here next time.");
         }
@@ -2152,7 +2153,11 @@ internal sealed class HudForm : Form
         items.Add("Add rules in browser", null, (_, _) => OpenDeskRules());
         items.Add("Sign in on this PC", null, (_, _) => ShowLink(signInPreferred: true));
         if (_account.Linked) items.Add("Chart shots", null, (_, _) => OpenJournalShots());
-        else items.Add("Chart shots", null, (_, _) => CloudShots.OpenGallery());
+        else items.Add("Chart shots", null, (_, _) =>
+        {
+            try { CloudShots.OpenGallery(); }
+            catch (System.ComponentModel.Win32Exception) { SetStatus("Could not open the browser."); }
+        });
 
         var snipItem = new ToolStripMenuItem("Snip    " + _snipChord, null, (_, _) => SnipController.Begin(this));
         items.Add(snipItem);

@@ -179,6 +179,7 @@ internal sealed class LogTradeForm : DeskSidePanel
         Say("Logging…", SpikeBrand.Muted);
         try
         {
+            TzApi.CheckSessionTradeDraft(draft);
             await TzApi.EnsureDeskSessionAsync(_account, _strategyId);
             var tradeId = await TzApi.LogSessionTradeAsync(_account, draft);
             string? chartFault = null;

@@ -366,18 +366,11 @@ internal static class TzApi
     }
 
     /// <summary>
-    /// Logs one trade into the live session; strategy is optional.
+    /// The draft's outcome, lower-cased, once the draft passes the checks made before any request;
+    /// LOG TRADE makes them before it starts a session, so a refused draft leaves none behind.
     /// </summary>
-    public static async Task<long> LogSessionTradeAsync(
-        AccountStore account,
-        DeskSessionTradeDraft draft)
+    public static string CheckSessionTradeDraft(DeskSessionTradeDraft draft)
     {
-        if (!account.Linked)
-        {
-            throw new InvalidOperationException("Connect an account first.");
-        }
-
-        string compliance = draft.Followed ? "followed" : "deviated";
         string outcome = draft.Outcome.Trim().ToLowerInvariant();
         // The outcome is trimmed and lower-cased first, so "Win " passes; any other word is
         // refused before a request is made.
@@ -393,6 +386,24 @@ internal static class TzApi
         {
             throw new InvalidOperationException("Pick what broke when you broke rules.");
         }
+
+        return outcome;
+    }
+
+    /// <summary>
+    /// Logs one trade into the live session; strategy is optional.
+    /// </summary>
+    public static async Task<long> LogSessionTradeAsync(
+        AccountStore account,
+        DeskSessionTradeDraft draft)
+    {
+        if (!account.Linked)
+        {
+            throw new InvalidOperationException("Connect an account first.");
+        }
+
+        string compliance = draft.Followed ? "followed" : "deviated";
+        string outcome = CheckSessionTradeDraft(draft);
 
         // The R value is normalised to match the outcome. With no R given: win = +1, loss = -1,
         // breakeven = 0. A positive R on a loss is negated (2.5 becomes -2.5), breakeven always

@@ -140,7 +140,8 @@ namespace LorlaLor.Companion
             }
 
             // Looping rewinds and plays the same opened media again, without reopening the file.
-            // If loop is off, or nothing is current, playback ends in the stopped state.
+            // If loop is off, or nothing is current, playback ends in the stopped state, back at
+            // the start, so Play starts the track again.
             if (_loop && Current is not null && !string.IsNullOrWhiteSpace(_path))
             {
                 _player.Position = TimeSpan.Zero;
@@ -149,6 +150,7 @@ namespace LorlaLor.Companion
             }
             else
             {
+                _player.Stop();
                 IsPlaying = false;
             }
 

@@ -10,7 +10,10 @@ public class LoopbackTests
 
     private static async Task<int> Post(string url, string json)
     {
-        try { return (int)(await Http.PostAsync(url, new StringContent(json, Encoding.UTF8, "application/json"))).StatusCode; }
+        // Sent as the journal's page sends it, from the page the desk opens.
+        var post = new HttpRequestMessage(HttpMethod.Post, url) { Content = new StringContent(json, Encoding.UTF8, "application/json") };
+        post.Headers.Add("Origin", "https://lorlalor.example");
+        try { return (int)(await Http.SendAsync(post)).StatusCode; }
         catch (Exception e) when (e is HttpRequestException or TaskCanceledException) { return 0; }
     }
 

@@ -102,6 +102,8 @@ public class SidePanelTests
             Click(Button(form, "LOG"));
             Assert.NotNull(Find<Label>(form, l => l.Text == "R is a number, like 1.5 or -1."));
             Assert.True(LogTradeForm.IsActive);
+            // The refused logs started no session.
+            Assert.Null(Net(() => TzApi.FetchAsync(account)).SessionId);
 
             Click(Button(form, "CANCEL"));
             Assert.False(LogTradeForm.IsActive);

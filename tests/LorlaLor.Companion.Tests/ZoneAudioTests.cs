@@ -83,7 +83,7 @@ public class ZoneAudioTests
     });
 
     [Fact]
-    public async Task CatalogTrackPlaysLoopsAtItsEndThenStopsThereOnce()
+    public async Task CatalogTrackPlaysLoopsAtItsEndThenStopsAndPlaysAgainFromTheStart()
     {
         var account = (await StubApi.NewAccountAsync()).Store;
         var track = (await TzApi.FetchBeatsAsync(account))[0];
@@ -103,6 +103,12 @@ public class ZoneAudioTests
         await turns.WaitAsync(0);
         Assert.True(await turns.WaitAsync(5000));
         Assert.Equal((false, track), (player.IsPlaying, player.Current));
+        // Stopped at its end, Play starts it again from the start and it ends once more.
+        player.Resume();
+        await turns.WaitAsync(0);
+        clock.Restart();
+        Assert.True(await turns.WaitAsync(5000));
+        Assert.True(!player.IsPlaying && clock.Elapsed > TimeSpan.FromSeconds(1.5));
         player.Stop();
         Assert.Null(player.Current);
     }
