@@ -257,6 +257,8 @@ internal sealed class HudForm : Form
         _tray = new NotifyIcon { Icon = _tzIcon, Text = "LorlaLor Companion " + CompanionPolicyStore.InstalledVersion, Visible = true };
         var menu = new ContextMenuStrip();
         FillCompanionMenu(menu.Items, rememberSnip: true);
+        // Filled again as it opens, so it shows the sign-in, live session and alerts of now.
+        menu.Opening += (_, _) => { menu.Items.Clear(); FillCompanionMenu(menu.Items, rememberSnip: true); };
         _tray.ContextMenuStrip = menu;
         _tray.DoubleClick += (_, _) => Expand();
 

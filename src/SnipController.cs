@@ -37,8 +37,6 @@ internal static class SnipController
         if (IsSnipping)
             return;
         Hud = hud;
-        _attachAfter = attachAfter;
-        _hideWhileSnipping = hideExtra;
 
         // Only one markup: a fresh snip restarts it.
         if (Markup is { IsDisposed: false } m && m.HasMarks)
@@ -47,11 +45,7 @@ internal static class SnipController
                 Markup, "Discard the current markup?", "LorlaLor Companion",
                 MessageBoxButtons.OKCancel, MessageBoxIcon.Warning);
             if (keep != DialogResult.OK)
-            {
-                _attachAfter = null;
-                _hideWhileSnipping = null;
                 return;
-            }
         }
         if (Markup is { IsDisposed: false } m2)
         {
@@ -61,6 +55,10 @@ internal static class SnipController
             Markup = null;
             doomed.Close();
         }
+        // Set once the old markup is gone: its close restores and clears the window it hid, and a
+        // kept markup still owns it.
+        _attachAfter = attachAfter;
+        _hideWhileSnipping = hideExtra;
 
         IsSnipping = true;
         hud.Hide();

@@ -1420,16 +1420,23 @@ internal static class TzApi
         using var request = new HttpRequestMessage(HttpMethod.Get, uri);
         request.Headers.UserAgent.ParseAdd("LorlaLorCompanion/0.1");
 
-        using HttpResponseMessage response = await Http.SendAsync(request);
-        if (!response.IsSuccessStatusCode)
+        try
+        {
+            using HttpResponseMessage response = await Http.SendAsync(request);
+            if (!response.IsSuccessStatusCode)
+            {
+                return null;
+            }
+
+            byte[] data = await response.Content.ReadAsByteArrayAsync();
+            // Empty bodies and icons over 2,000,000 bytes are refused; the icon caller keeps the
+            // wordmark in that case.
+            return data.Length == 0 || data.Length > 2_000_000 ? null : data;
+        }
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
         {
             return null;
         }
-
-        byte[] data = await response.Content.ReadAsByteArrayAsync();
-        // Empty bodies and icons over 2,000,000 bytes are refused; the icon caller keeps the
-        // wordmark in that case.
-        return data.Length == 0 || data.Length > 2_000_000 ? null : data;
     }
 
     /// <summary>The desk's open trade for chart control.</summary>

@@ -64,6 +64,10 @@ namespace LorlaLor.Companion
                     StateChanged?.Invoke(this, EventArgs.Empty);
                     throw;
                 }
+
+                // A download that ends after another play, a stop or Dispose leaves that one alone.
+                if (_disposed || Current != track)
+                    return;
             }
 
             _path = path;

@@ -116,5 +116,7 @@ public class DeskControlTests
         Assert.Null(await BrandCache.LoadAsync(root + "gone.png"));
         Assert.Equal(kept + 1, Directory.GetFiles(dir).Length);
         http.Stop();
+        // A host that doesn't answer gives no icon, as a bad one doesn't.
+        Assert.Null(await TzApi.DownloadIconAsync(new Uri(root + "icon.png")));
     }
 }

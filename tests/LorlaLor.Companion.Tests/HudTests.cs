@@ -79,6 +79,11 @@ public sealed class HudTests : IDisposable
         Assert.True(PumpUntil(() => strip.DisciplineText == "1"), "TRADES from the live session");
         Assert.Equal(("+2R", "R", "CANDLE", "TRADES"), (strip.TimeText, strip.LeftCaption, strip.MiddleCaption, strip.RightCaption));
         Assert.True(PumpUntil(() => Rules(hud).SequenceEqual(new[] { "WAIT FOR THE RETEST" })), "the strategy's rules");
+        // The tray menu is filled as it opens, so the live session brings its End session.
+        var tray = ((NotifyIcon)typeof(HudForm).GetField("_tray", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(hud)).ContextMenuStrip;
+        tray.Show();
+        Assert.Contains("End session", tray.Items.Cast<ToolStripItem>().Select(i => i.Text));
+        tray.Close();
 
         // The strategy name opens the switch menu; picking the other set changes the rules at once.
         Click(Find<Label>(hud, l => l.Text == "Breakout"));

@@ -153,6 +153,48 @@ public class MarkupTests
     });
 
     [Fact]
+    public void TheLogFormHiddenForAChartSnipComesBackWhenItsMarkupIsReplacedOrKept() => On(() =>
+    {
+        var desk = Desk();
+        try
+        {
+            LogTradeForm.ShowNear(desk, new AccountStore(), Array.Empty<StrategyOption>(), 0, Array.Empty<string>(), Array.Empty<string>(), () => { });
+            var log = Application.OpenForms.OfType<LogTradeForm>().Single();
+            var attach = Find<BrandButton>(log, b => b.Label == "ATTACH CHART");
+            // What the overlay hands on once a region is dragged.
+            void Dragged() => SnipController.Complete(new ScreenShot(Screen.PrimaryScreen, new Bitmap(400, 240)), new Rectangle(0, 0, 400, 240));
+
+            // A desk snip's markup is open when ATTACH CHART starts another snip; cancelled, it gives the form back.
+            SnipController.Begin(desk);
+            Dragged();
+            Ui.Click(attach);
+            Assert.False(log.Visible);
+            SnipController.Cancel();
+            Assert.True(log.Visible);
+
+            // The chart snip's marked markup is kept when a desk snip asks; closing it gives the form back.
+            Ui.Click(attach);
+            Dragged();
+            var markup = SnipController.Markup;
+            Click(markup, "Arrow");
+            DrawArrow(markup);
+            using var answer = new System.Windows.Forms.Timer { Interval = 100 };
+            answer.Tick += (_, _) =>
+            {
+                if (Application.OpenForms.Cast<Form>().Select(f => Find<Button>(f, b => b.Text.Replace("&", "") == "Cancel")).FirstOrDefault(b => b != null) is { } cancel)
+                    cancel.PerformClick();
+            };
+            answer.Start();
+            SnipController.Begin(desk);
+            answer.Stop();
+            markup.Close();
+            Assert.True(log.Visible);
+            log.Close();
+        }
+        finally { Exit(desk); }
+    });
+
+    [Fact]
     public void UndoTakesTheLastMarkAndAttachAfterGetsTheRenderedPng() => On(() =>
     {
         byte[]? attached = null;

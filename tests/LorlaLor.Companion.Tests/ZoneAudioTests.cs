@@ -114,6 +114,30 @@ public class ZoneAudioTests
     }
 
     [Fact]
+    public void ATrackStillDownloadingWhenAnotherStartsOrThePlayerClosesIsNotPlayed() => On(() =>
+    {
+        var account = Wait(StubApi.NewAccountAsync()).Store;
+        var tracks = Wait(TzApi.FetchBeatsAsync(account));
+        var newer = Wait(TzApi.CacheZoneAudioAsync(account, tracks[1]));
+        var path = typeof(ZoneAudioPlayer).GetField("_path", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!;
+
+        // The first track's download ends after the second, already on this PC, is playing.
+        File.Delete(Wait(TzApi.CacheZoneAudioAsync(account, tracks[0])));
+        using var player = new ZoneAudioPlayer();
+        var stale = player.PlayAsync(account, tracks[0]);
+        Wait(player.PlayAsync(account, tracks[1]));
+        Wait(stale);
+        Assert.Equal((tracks[1], newer), (player.Current!.Value, (string)path.GetValue(player)));
+
+        File.Delete(Wait(TzApi.CacheZoneAudioAsync(account, tracks[0])));
+        var closed = new ZoneAudioPlayer();
+        stale = closed.PlayAsync(account, tracks[0]);
+        closed.Dispose();
+        Wait(stale);
+        Assert.False(closed.IsPlaying);
+    });
+
+    [Fact]
     public void LockedTrackOrTabRaisesTheUpsellInsteadOfPlaying() => On(() =>
     {
         var stub = Task.Run(() => StubApi.NewAccountAsync(missionDay: 2)).Result;
