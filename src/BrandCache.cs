@@ -27,9 +27,7 @@ internal static class BrandCache
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
 
-        byte[]? bytes;
-        try { bytes = await TzApi.DownloadIconAsync(uri); }
-        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException) { return null; }
+        byte[]? bytes = await TzApi.DownloadIconAsync(uri);
         if (bytes is null || Decode(bytes) is not { } image) return null;
         try
         {
