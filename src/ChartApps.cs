@@ -65,9 +65,11 @@ internal static class ChartApps
 
     private static string? TitleMark(string title)
     {
+        // A mark must start a word, so "atas" inside "datasets" is no chart.
         foreach (var mark in TitleMarks)
-            if (title.Contains(mark, StringComparison.OrdinalIgnoreCase))
-                return mark;
+            for (var at = title.IndexOf(mark, StringComparison.OrdinalIgnoreCase); at >= 0; at = title.IndexOf(mark, at + 1, StringComparison.OrdinalIgnoreCase))
+                if (at == 0 || !char.IsLetterOrDigit(title[at - 1]))
+                    return mark;
         return null;
     }
 

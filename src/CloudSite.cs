@@ -53,7 +53,7 @@ internal static class CloudSite
 
     /// <summary>
     /// Handles one request at a time. The loop ends when the listener stops or is disposed. A
-    /// failure on one request is swallowed so the loop keeps serving.
+    /// failure on one request aborts that response, so the loop keeps serving.
     /// </summary>
     private static async Task Serve(HttpListener listener)
     {
@@ -63,7 +63,7 @@ internal static class CloudSite
             try { context = await listener.GetContextAsync(); }
             catch (Exception ex) when (ex is HttpListenerException or ObjectDisposedException or InvalidOperationException) { break; }
             try { Write(context); }
-            catch (Exception ex) when (ex is IOException or HttpListenerException or InvalidOperationException) { }
+            catch (Exception ex) when (ex is IOException or HttpListenerException or InvalidOperationException) { context.Response.Abort(); }
         }
     }
 

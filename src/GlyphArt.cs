@@ -197,8 +197,9 @@ static class GlyphArt
                     // to the centre so the tilt survives any size
                     {
                         float cx = bx + bw * 0.48f, cy = by + bh * 0.42f;
-                        // The pin is drawn in a translated and rotated space. ResetTransform
-                        // afterwards returns to identity, not to any transform the caller had set.
+                        // The pin is drawn in a translated and rotated space. Restore afterwards
+                        // returns to whatever transform the caller had set.
+                        var state = g.Save();
                         g.TranslateTransform(cx, cy);
                         g.RotateTransform(-28f);
                         // This rectangle is the head's top bar. The hexagon below forms the body
@@ -211,7 +212,7 @@ static class GlyphArt
                             new(3.6f, 2.4f), new(-3.6f, 2.4f), new(-2.6f, -1.2f)
                         });
                         g.FillPolygon(brush, new PointF[] { new(-0.7f, 2.2f), new(0.7f, 2.2f), new(0f, 8.2f) });
-                        g.ResetTransform();
+                        g.Restore(state);
                     }
                     return;
                 case GlyphIcon.Lock:

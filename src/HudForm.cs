@@ -30,6 +30,7 @@ internal sealed class HudForm : Form
     private readonly System.Windows.Forms.Timer _charts = new() { Interval = 400 };
     private readonly System.Windows.Forms.Timer _poll = new() { Interval = 20_000 };
     private readonly System.Windows.Forms.Timer _statusClear = new() { Interval = 5_000 };
+    private bool _statusClearHeld;   // a status clear held back while a side panel is open
     private LiveSnapshot _live = new();
 
     private readonly Control _rulesHead;
@@ -407,6 +408,7 @@ internal sealed class HudForm : Form
         // resume only when the count is back to 0.
         if (_sidePanelSuspend++ == 0)
         {
+            _statusClearHeld = _statusClear.Enabled;
             _statusClear.Stop();
             _barAd?.PauseRotation();
         }
@@ -416,7 +418,13 @@ internal sealed class HudForm : Form
     {
         // An unmatched Resume is ignored, so the count never goes below zero.
         if (_sidePanelSuspend <= 0) return;
-        if (--_sidePanelSuspend == 0) _barAd?.ResumeRotation();
+        if (--_sidePanelSuspend == 0)
+        {
+            _barAd?.ResumeRotation();
+            // What changed while the panel was open is laid out now, and a held clear starts.
+            Reflow();
+            if (_statusClearHeld) _statusClear.Start();
+        }
     }
 
     private bool SidePanelSuspended => _sidePanelSuspend > 0;
@@ -1374,6 +1382,7 @@ internal sealed class HudForm : Form
         if (IsDisposed) return;
         // Any pending auto-clear is cancelled, so an older message's timer cannot wipe this one.
         _statusClear.Stop();
+        _statusClearHeld = false;
         var next = text ?? "";
         var hadText = !string.IsNullOrWhiteSpace(_status.Text);
         var hasText = !string.IsNullOrWhiteSpace(next);
@@ -1383,13 +1392,14 @@ internal sealed class HudForm : Form
         // just repaints.
         if (!_compact && hadText != hasText && !SidePanelSuspended) Reflow();
         else if (hasText) _status.Invalidate();
-        // While a side panel is open the text is set but no clear timer starts.
-        if (hasText && clearAfterMs > 0 && !SidePanelSuspended)
+        // While a side panel is open the text is set, and its clear timer starts when the panel closes.
+        if (hasText && clearAfterMs > 0)
         {
             // Never clears sooner than 1.5 s. A clearAfterMs of 0 keeps the text until it is
             // replaced.
             _statusClear.Interval = Math.Max(1500, clearAfterMs);
-            _statusClear.Start();
+            if (SidePanelSuspended) _statusClearHeld = true;
+            else _statusClear.Start();
         }
     }
 

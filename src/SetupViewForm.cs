@@ -104,6 +104,8 @@ internal sealed class SetupViewForm : Form
             TextAlign = ContentAlignment.MiddleCenter, Cursor = Cursors.Hand
         };
         _close.Click += (_, _) => Close();
+        // The tip window and the four label fonts belong to this form and go with it.
+        Disposed += (_, _) => { tips.Dispose(); _title.Font.Dispose(); _zoomLabel.Font.Dispose(); _fit.Font.Dispose(); _close.Font.Dispose(); };
 
         _stage = new Panel { BackColor = Color.Black, AutoScroll = true };
         _picture = new PictureBox

@@ -1327,7 +1327,7 @@ internal static class TzApi
         // appears in both lists.
         if (raw is null || raw.Value.ValueKind is JsonValueKind.Undefined or JsonValueKind.Null)
         {
-            return wantHeadphones;
+            return true;
         }
 
         bool headphonesFlag = raw.Value.ValueKind switch

@@ -109,7 +109,7 @@ internal sealed class UpdateBanner : Control
         var fg = primary && hot ? SpikeBrand.OnAccent : SpikeBrand.Text;
         using (var fb = new SolidBrush(fill))
             g.FillPath(fb, path);
-        // Creates a new font on each draw that is never disposed.
-        TextRenderer.DrawText(g, label, new Font("Segoe UI", 7f, FontStyle.Bold), rect, fg, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
+        using var font = new Font("Segoe UI", 7f, FontStyle.Bold);
+        TextRenderer.DrawText(g, label, font, rect, fg, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
     }
 }

@@ -192,7 +192,8 @@ internal static class WavLoudness
         try
         {
             using (var reader = new AudioFileReader(path))
-            using (var writer = new WaveFileWriter(tmp, reader.WaveFormat))
+            // The reader yields float samples; the file is written back as 16-bit PCM, like the draft.
+            using (var writer = new WaveFileWriter(tmp, new WaveFormat(reader.WaveFormat.SampleRate, 16, reader.WaveFormat.Channels)))
             {
                 var buf = new float[reader.WaveFormat.SampleRate * reader.WaveFormat.Channels];
                 int read;

@@ -706,6 +706,8 @@ internal sealed class ZonePanel : Panel
             _ = LoadTracksAsync();
         };
         menu.Items.Add(del);
+        // The menu and its font go once it has closed and the item's click has run.
+        menu.Closed += (_, _) => menu.BeginInvoke(new Action(() => { menu.Dispose(); menu.Font.Dispose(); }));
         menu.Show(_list, e.Location);
     }
 

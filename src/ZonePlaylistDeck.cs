@@ -13,10 +13,11 @@ namespace LorlaLor.Companion
         {
             _player.Volume = 1;
             _player.MediaEnded += OnMediaEnded;
-            // A media failure sets Fault but leaves IsPlaying as it was.
+            // A media failure sets Fault and leaves the track stopped.
             _player.MediaFailed += (_, e) =>
             {
                 Fault = e.ErrorException?.Message ?? "Playback failed.";
+                IsPlaying = false;
                 StateChanged?.Invoke(this, EventArgs.Empty);
             };
         }
