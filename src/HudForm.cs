@@ -401,7 +401,7 @@ internal sealed class HudForm : Form
         if (!FocusGuard.TypingElsewhere) NativeMethods.KeepTopMost(Handle);
     }
 
-    /// <summary>Freeze the desk while a ChartSidePanel owns the screen (js-25: one panel open at a time, hide companion status text).</summary>
+    /// <summary>Freeze the desk while a DeskSidePanel owns the screen (one panel open at a time, hide companion status text).</summary>
     public void SuspendForSidePanel()
     {
         // Counts nested suspends. Status clearing and ad rotation pause only on the first one and
@@ -504,7 +504,7 @@ internal sealed class HudForm : Form
         if (!string.Equals(_status.Text, text, StringComparison.Ordinal)) SetStatus(text, 0);
     }
 
-    /// <summary>Trial prompts and checklist refresh (js-47) — runs on the UI thread after each desk poll.</summary>
+    /// <summary>Trial prompts and checklist refresh — runs on the UI thread after each desk poll.</summary>
     private void RunTrialWeekHooks()
     {
         // Hidden or signed-out desks skip trial prompts, so none open over a chart the user is not
