@@ -92,10 +92,10 @@ internal sealed class HudForm : Form
     private bool _chartIntroduced, _guideSeen;
     private bool _hotkeyOn;
     /// <summary>
-    /// 6 is MOD_CONTROL|MOD_SHIFT. Together with VK_S this gives the Ctrl+Shift+S default named in
+    /// MOD_CONTROL|MOD_SHIFT together with VK_S gives the Ctrl+Shift+S default named in
     /// _snipChord.
     /// </summary>
-    private uint _hotkeyMods = 6, _hotkeyKey = NativeMethods.VK_S;
+    private uint _hotkeyMods = NativeMethods.MOD_CONTROL | NativeMethods.MOD_SHIFT, _hotkeyKey = NativeMethods.VK_S;
     private string _snipChord = "Ctrl+Shift+S";
     private readonly NotifyIcon _tray;
     private readonly Icon _tzIcon;
@@ -1808,7 +1808,7 @@ internal sealed class HudForm : Form
 
         // Any bare part of the tray opens it, too — the whole strip should respond, like any other window.
         WireDrag(_chip, () => SetCompact(false));
-        x += 46;
+        x += ChipMain + ChipGap;
         _chipSnip = new GlyphButton(GlyphIcon.Snip, "Snip    Ctrl+Shift+S") { IconOnly = true, Bounds = new Rectangle(x, top, ChipMain, ChipCell) };
         var snip = _chipSnip;
         snip.BindTip(_tips);
@@ -2014,9 +2014,8 @@ internal sealed class HudForm : Form
     {
         if (!IsAllowedShortcut(_hotkeyMods, _hotkeyKey))
         {
-            // A saved chord that fails the rules is replaced by the default. 6 is
-            // MOD_CONTROL|MOD_SHIFT, that is Ctrl+Shift+S.
-            _hotkeyMods = 6;
+            // A saved chord that fails the rules is replaced by the default, Ctrl+Shift+S.
+            _hotkeyMods = NativeMethods.MOD_CONTROL | NativeMethods.MOD_SHIFT;
             _hotkeyKey = NativeMethods.VK_S;
         }
 
@@ -2027,7 +2026,7 @@ internal sealed class HudForm : Form
         }
 
         // Default stays first in line. Ctrl+Alt+S only if the default is taken on this PC.
-        _hotkeyMods = 6;
+        _hotkeyMods = NativeMethods.MOD_CONTROL | NativeMethods.MOD_SHIFT;
         _hotkeyKey = NativeMethods.VK_S;
         if (ArmChord(_hotkeyMods, _hotkeyKey))
         {
@@ -2035,8 +2034,8 @@ internal sealed class HudForm : Form
             return true;
         }
 
-        // 3 is MOD_ALT|MOD_CONTROL: the last fallback is Ctrl+Alt+S.
-        _hotkeyMods = 3;
+        // The last fallback is Ctrl+Alt+S.
+        _hotkeyMods = NativeMethods.MOD_ALT | NativeMethods.MOD_CONTROL;
         if (ArmChord(_hotkeyMods, _hotkeyKey))
         {
             _snipChord = FormatChord(_hotkeyMods, _hotkeyKey);

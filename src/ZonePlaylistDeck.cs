@@ -85,7 +85,7 @@ namespace LorlaLor.Companion
             // Only the user's own recordings are peak-normalised, to 0.92 of full scale, and the
             // file is changed on disk before it is opened.
             if (track.Kind == ZoneKind.Mine)
-                WavLoudness.PeakNormalizeFile(full, 0.92f);
+                WavLoudness.PeakNormalizeFile(full, WavLoudness.NormalizePeak);
 
             _player.Open(new Uri(full, UriKind.Absolute));
             _player.Volume = 1;
