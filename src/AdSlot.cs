@@ -132,13 +132,13 @@ internal sealed class AdSlot : Control
         }
 
         // The AD tag keeps the slot honest about what it is.
-        const TextFormatFlags one = TextFormatFlags.Left | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding | TextFormatFlags.EndEllipsis | TextFormatFlags.SingleLine;
+        const TextFormatFlags singleLine = TextFormatFlags.Left | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding | TextFormatFlags.EndEllipsis | TextFormatFlags.SingleLine;
         TextRenderer.DrawText(g, "AD", _subFont, new Rectangle(Width - 24, 3, 20, 12), SpikeBrand.Muted, TextFormatFlags.Right | TextFormatFlags.NoPadding);
         // With a sublabel the two lines share the middle; without, the label is centred alone.
         bool sub = !string.IsNullOrWhiteSpace(_creative.Sublabel) && Height >= 32;
         var label = sub ? new Rectangle(8, Height / 2 - 15, Width - 36, 15) : new Rectangle(8, 0, Width - 36, Height);
-        TextRenderer.DrawText(g, Text, Font, label, SpikeBrand.Accent, one);
+        TextRenderer.DrawText(g, Text, Font, label, SpikeBrand.Accent, singleLine);
         if (sub)
-            TextRenderer.DrawText(g, _creative.Sublabel, _subFont, new Rectangle(8, Height / 2 + 1, Width - 16, 14), SpikeBrand.Muted, one);
+            TextRenderer.DrawText(g, _creative.Sublabel, _subFont, new Rectangle(8, Height / 2 + 1, Width - 16, 14), SpikeBrand.Muted, singleLine);
     }
 }

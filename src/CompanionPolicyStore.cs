@@ -197,7 +197,7 @@ internal static class CompanionPolicyStore
             var update = Child(root, "update", "Update");
             // When a "companion" object exists its enabled flag wins; the flag on companionAd is
             // only used when it is missing. Ads also need at least one usable creative.
-            var company = (ads.HasValue ? Child(ads.Value, "companion", "Companion") : null);
+            var companion = (ads.HasValue ? Child(ads.Value, "companion", "Companion") : null);
             var creatives = ads.HasValue ? ParseCreatives(ads.Value) : Array.Empty<CompanionAdCreative>();
 
             var policy = new CompanionPolicy
@@ -205,16 +205,16 @@ internal static class CompanionPolicyStore
                 AdsEnabled = ads.HasValue
                     && creatives.Count > 0
                     && (
-                        (company.HasValue && BoolOf(company.Value, "enabled", "Enabled"))
-                        || (!company.HasValue && ads.HasValue && BoolOf(ads.Value, "enabled", "Enabled"))
+                        (companion.HasValue && BoolOf(companion.Value, "enabled", "Enabled"))
+                        || (!companion.HasValue && ads.HasValue && BoolOf(ads.Value, "enabled", "Enabled"))
                     ),
                 AdRotateSeconds = ads.HasValue ? IntOf(ads.Value, "rotateSeconds", "RotateSeconds", 25) : 25,
                 LatestVersion = update.HasValue ? TextOf(update.Value, "latestVersion", "LatestVersion") : "",
                 MinVersion = update.HasValue ? TextOf(update.Value, "minVersion", "MinVersion") : "",
                 DownloadUrl = update.HasValue ? TextOf(update.Value, "downloadUrl", "DownloadUrl") : "",
                 Message = update.HasValue ? TextOf(update.Value, "message", "Message") : "",
-                AdBarHeight = company.HasValue ? IntOf(company.Value, "adBarHeight", "AdBarHeight", CompanionPolicy.Empty.AdBarHeight) : CompanionPolicy.Empty.AdBarHeight,
-                AdMarkupHeight = company.HasValue ? IntOf(company.Value, "adMarkupHeight", "AdMarkupHeight", CompanionPolicy.Empty.AdMarkupHeight) : CompanionPolicy.Empty.AdMarkupHeight,
+                AdBarHeight = companion.HasValue ? IntOf(companion.Value, "adBarHeight", "AdBarHeight", CompanionPolicy.Empty.AdBarHeight) : CompanionPolicy.Empty.AdBarHeight,
+                AdMarkupHeight = companion.HasValue ? IntOf(companion.Value, "adMarkupHeight", "AdMarkupHeight", CompanionPolicy.Empty.AdMarkupHeight) : CompanionPolicy.Empty.AdMarkupHeight,
                 AdCreatives = creatives,
             };
 
@@ -296,7 +296,7 @@ internal static class CompanionPolicyStore
     {
         var creativesEl = Child(ads, "creatives", "Creatives");
         if (!creativesEl.HasValue || creativesEl.Value.ValueKind != JsonValueKind.Array) return Array.Empty<CompanionAdCreative>();
-        var rawParsed = new List<CompanionAdCreative>();
+        var creatives = new List<CompanionAdCreative>();
         foreach (var item in creativesEl.Value.EnumerateArray())
         {
             if (item.ValueKind != JsonValueKind.Object) continue;
@@ -306,7 +306,7 @@ internal static class CompanionPolicyStore
             // to the site root.
             if (string.IsNullOrWhiteSpace(label) && string.IsNullOrWhiteSpace(clickUrl)) continue;
             var weight = DoubleOf(item, "weight", "Weight", 1);
-            rawParsed.Add(new CompanionAdCreative
+            creatives.Add(new CompanionAdCreative
             {
                 Id = TextOf(item, "id", "Id").Trim(),
                 Label = label.Length > 80 ? label[..80] : label,
@@ -317,7 +317,7 @@ internal static class CompanionPolicyStore
             });
         }
 
-        return rawParsed;
+        return creatives;
     }
 
     private static int[] Parts(string version)

@@ -8,18 +8,18 @@ namespace LorlaLor.Companion;
 // Used by the drawing toolbar (desktop overlay) and the title bar / edge-FAB glyphs.
 static class GlyphArt
 {
-    // Flame torch, drawn via a world transform so the same strokes render at any size.
+    // Pen, drawn via a world transform so the same strokes render at any size.
     private static void DrawPen(Graphics g, Color color, int x, int y, int w, int h)
     {
         // Save the graphics state before transforming so the translate, scale and rotation do not
         // leak into later drawing on the same Graphics.
         var state = g.Save();
         g.TranslateTransform(x + w / 2f, y + h / 2f);
-        // The torch is designed on a 16-unit grid centred on the origin, so the shorter box side
+        // The pen is designed on a 16-unit grid centred on the origin, so the shorter box side
         // sets the scale. For example, a 24x20 box gives a scale of 1.25.
         float scale = Math.Min(w, h) / 16f;
         g.ScaleTransform(scale, scale);
-        // The torch is tilted 36 degrees anticlockwise about the box centre. All the coordinates
+        // The pen is tilted 36 degrees anticlockwise about the box centre. All the coordinates
         // below are in the unrotated grid.
         g.RotateTransform(-36f);
         using (var stroke = new Pen(color, 1.35f) { StartCap = LineCap.Flat, EndCap = LineCap.Flat, LineJoin = LineJoin.Miter, MiterLimit = 2.2f })
@@ -36,8 +36,8 @@ static class GlyphArt
             g.DrawLine(stroke, 1.55f, 1.7f, 0f, 7.55f);
 
             // The crossbar at y 5.15 spans plus and minus this half-width in grid units.
-            float flameWHalf = 0.6358974f;
-            g.DrawLine(stroke, -flameWHalf, 5.15f, flameWHalf, 5.15f);
+            float tipHalfWidth = 0.6358974f;
+            g.DrawLine(stroke, -tipHalfWidth, 5.15f, tipHalfWidth, 5.15f);
             g.Restore(state);
         }
     }
@@ -228,11 +228,11 @@ static class GlyphArt
                     var body = new Rectangle(px, py + ph / 2 - 1, pw, Math.Max(5, ph / 2 + 1));
                     g.FillRectangle(brush, body);
                     // keyhole punched out of the body via the panel colour
-                    float narrow = Math.Max(1.5f, pw * 0.16f);
+                    float keyholeRadius = Math.Max(1.5f, pw * 0.16f);
                     // The keyhole is filled with the panel colour, so it only reads as a hole when
                     // the icon sits on that background.
                     using (var hole = new SolidBrush(SpikeBrand.Panel))
-                        g.FillEllipse(hole, px + pw / 2f - narrow, py + ph * 0.62f - narrow, narrow * 2f, narrow * 2f);
+                        g.FillEllipse(hole, px + pw / 2f - keyholeRadius, py + ph * 0.62f - keyholeRadius, keyholeRadius * 2f, keyholeRadius * 2f);
                     return;
                 }
                 case GlyphIcon.Settings:

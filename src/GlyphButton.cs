@@ -119,9 +119,9 @@ internal sealed class GlyphButton : Control
 
         // Buttons wider than 60 take up to 22 and Height - 6, others up to 15 and the shorter side
         // - 8; never under 12. 26×26 gives 15, 80×24 gives 18.
-        int pad = Width > 60 ? Math.Min(22, Height - 6) : Math.Min(15, Math.Min(Width, Height) - 8);
-        pad = Math.Max(12, pad);
-        var iconBox = new Rectangle((Width - pad) / 2, (Height - pad) / 2, pad, pad);
+        int iconSize = Width > 60 ? Math.Min(22, Height - 6) : Math.Min(15, Math.Min(Width, Height) - 8);
+        iconSize = Math.Max(12, iconSize);
+        var iconBox = new Rectangle((Width - iconSize) / 2, (Height - iconSize) / 2, iconSize, iconSize);
         GlyphArt.Draw(g, Icon, iconBox, ink);
     }
 }

@@ -184,9 +184,9 @@ internal sealed class HowItWorksForm : Form
 
     private static void DrawMark(Graphics g, Rectangle box, int step)
     {
-        using var circle = TzChrome.Path(box.X, box.Y, box.Width, box.Height, 8);
+        using var tile = TzChrome.Path(box.X, box.Y, box.Width, box.Height, 8);
         using var wash = new SolidBrush(SpikeBrand.AccentWash);
-        g.FillPath(wash, circle);
+        g.FillPath(wash, tile);
         using var ink = new Pen(SpikeBrand.Accent, 1.6f)
         {
             StartCap = LineCap.Round,
@@ -200,9 +200,9 @@ internal sealed class HowItWorksForm : Form
         if (step == 0)
         {
             g.DrawRectangle(ink, ox, oy + 4, 40, 28);
-            using var sun = new SolidBrush(SpikeBrand.Accent);
-            g.FillRectangle(sun, ox + 4, oy, 8, 6);
-            g.FillRectangle(sun, ox + 28, oy, 8, 6);
+            using var rings = new SolidBrush(SpikeBrand.Accent);
+            g.FillRectangle(rings, ox + 4, oy, 8, 6);
+            g.FillRectangle(rings, ox + 28, oy, 8, 6);
         }
         else if (step == 1)
         {

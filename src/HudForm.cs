@@ -639,7 +639,7 @@ internal sealed class HudForm : Form
         {
             _session.ConnectPrompt = false;
             SetCaptions("R", "CANDLE", "TRADES");
-            _session.TimeText = "—";
+            _session.LeftValueText = "—";
             _session.LeftValueColor = SpikeBrand.Text;
             _session.CandleText = "—";
             _session.CandleCue = SessionCandleCue.Set;
@@ -652,7 +652,7 @@ internal sealed class HudForm : Form
         else
         {
             _session.ConnectPrompt = false;
-            _session.TimeText = FormatR(_live.CumulativeR);
+            _session.LeftValueText = FormatR(_live.CumulativeR);
             _session.LeftValueColor = RColor(_live.CumulativeR);
             _session.TimeDue = false; // R has no warning state — semantic green/red carries the sign
             var candlePrefs = CandleAlertPrefs.Load();
@@ -804,14 +804,14 @@ internal sealed class HudForm : Form
         else if (_awaitingDeskHandoff && !_live.Linked)
         { message = "WAITING FOR BROWSER… TAP TO SIGN IN"; ink = SpikeBrand.Accent; fill = SpikeBrand.AccentWash; opensSignIn = true; }
 
-        var forceOn = message != null;
+        var show = message != null;
         // Nothing is repainted or reflowed when the banner state is unchanged. This runs every
         // second from PaintLive.
-        if (_showAlert == forceOn && (_alert.Message == (message ?? "")) && _alert.Ink == ink
+        if (_showAlert == show && (_alert.Message == (message ?? "")) && _alert.Ink == ink
             && _alert.OpensPhone == opensPhone && _alert.OpensSignIn == opensSignIn && _alert.OpensReset == opensReset)
             return;
 
-        _showAlert = forceOn;
+        _showAlert = show;
         _alert.Message = message ?? ""; _alert.Ink = ink; _alert.Fill = fill; _alert.OpensPhone = opensPhone; _alert.OpensSignIn = opensSignIn; _alert.OpensReset = opensReset;
         _alert.Cursor = (opensPhone || opensSignIn || opensReset) ? Cursors.Hand : Cursors.Default;
         _tips.SetToolTip(_alert,
@@ -1009,15 +1009,15 @@ internal sealed class HudForm : Form
         if (_setupCue is null) return;
         // The cue shows for any picked strategy, for any rules, or for a saved reminder. It is
         // only drawn in the accent colour when a reminder exists.
-        var anchor = _live.StrategyId > 0 || _live.Rules.Count > 0 || SetupShots.Exists(_live.StrategyId);
+        var showCue = _live.StrategyId > 0 || _live.Rules.Count > 0 || SetupShots.Exists(_live.StrategyId);
         var hasReminder = SetupShots.Exists(_live.StrategyId);
-        _setupCue.Visible = anchor;
+        _setupCue.Visible = showCue;
         _setupCue.Ink = hasReminder ? SpikeBrand.Accent : SpikeBrand.Muted;
         _setupCue.Invalidate();
         _setupCue.SetTip(_tips, hasReminder ? "Open rules reminder" : "No rules reminder yet. Snip the chart, then pin reminder.");
         // The name is shortened from 120 to 96 px while the cue is showing, so it does not run
         // under the icon.
-        _strategyLabel!.SetBounds(26, 3, anchor ? 96 : 120, 16);
+        _strategyLabel!.SetBounds(26, 3, showCue ? 96 : 120, 16);
     }
 
     private bool RulesHeadVisible() =>
@@ -1672,9 +1672,9 @@ internal sealed class HudForm : Form
         _pinBtn = ChromeButton(GlyphIcon.Pin, "Pin", new Point(104, 5));
         _pinBtn.Click += (_, _) => TogglePin();
 
-        var feedback = ChromeButton(GlyphIcon.Journal, "Trade history", new Point(128, 5));
-        feedback.Click += (_, _) => OpenJournal();
-        _tips.SetToolTip(feedback, "Trade history — open the online journal");
+        var journal = ChromeButton(GlyphIcon.Journal, "Trade history", new Point(128, 5));
+        journal.Click += (_, _) => OpenJournal();
+        _tips.SetToolTip(journal, "Trade history — open the online journal");
 
         var settings = ChromeButton(GlyphIcon.Settings, "Settings", new Point(152, 5));
         settings.Click += (_, _) => ShowDockMenu(settings);
@@ -1685,7 +1685,7 @@ internal sealed class HudForm : Form
         header.Controls.Add(shield);
         header.Controls.Add(_brandLabel);
         header.Controls.Add(_pinBtn);
-        header.Controls.Add(feedback);
+        header.Controls.Add(journal);
         header.Controls.Add(settings);
         header.Controls.Add(minimize);
         PaintPin();

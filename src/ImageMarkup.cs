@@ -314,7 +314,7 @@ internal sealed class MarkupCanvas : Control
         UpdateDraft(_draft, point);
         // A stroke that is too small, such as a single click, is thrown away and not added to the
         // marks.
-        if (IsCommitable(_draft))
+        if (IsCommittable(_draft))
         {
             _style.Stamp(_draft);
             _marks.Add(_draft);
@@ -646,7 +646,7 @@ internal sealed class MarkupCanvas : Control
         return new PointF(origin.X, point.Y);
     }
 
-    private static bool IsCommitable(Mark draft) => draft switch
+    private static bool IsCommittable(Mark draft) => draft switch
     {
         PenMark pen => pen.Points.Count >= 2,
         LineMark line => Distance(line.Start, line.End) >= 4f,

@@ -36,7 +36,7 @@ internal sealed class ResetYourselfForm : Form
         KeyPreview = true;
         DoubleBuffered = true;
 
-        var (title, blurb, largeZenPrimary) = CopyFor(kind);
+        var (title, blurb, zenPrimary) = CopyFor(kind);
 
         var heading = new Label
         {
@@ -56,8 +56,8 @@ internal sealed class ResetYourselfForm : Form
         };
         // The primary offer takes the upper slot at y=112 and the other drops to 162. Soft and
         // Hard put Zen on top; Pain puts the 7-day reset on top.
-        _week = new BrandButton("7-DAY RESET  ·  $9.99 once", !largeZenPrimary) { Bounds = new Rectangle(20, largeZenPrimary ? 162 : 112, 280, 40) };
-        _zen = new BrandButton("ZEN PERFORMANCE  ·  $24.99/mo", largeZenPrimary) { Bounds = new Rectangle(20, largeZenPrimary ? 112 : 162, 280, 40) };
+        _week = new BrandButton("7-DAY RESET  ·  $9.99 once", !zenPrimary) { Bounds = new Rectangle(20, zenPrimary ? 162 : 112, 280, 40) };
+        _zen = new BrandButton("ZEN PERFORMANCE  ·  $24.99/mo", zenPrimary) { Bounds = new Rectangle(20, zenPrimary ? 112 : 162, 280, 40) };
         var close = new BrandButton("CLOSE", false) { Bounds = new Rectangle(20, 230, 100, 32) };
         _status = new Label
         {
@@ -83,7 +83,7 @@ internal sealed class ResetYourselfForm : Form
         TzApi.LogEventAsync(account, "companion_ask_shown", kind.ToString().ToLowerInvariant());
     }
 
-    private static (string Title, string Blurb, bool LargeZenForPrimary) CopyFor(TrialAskKind kind)
+    private static (string Title, string Blurb, bool ZenPrimary) CopyFor(TrialAskKind kind)
     {
         var left = DeskEntitlement.MissionDaysLeft;
         var day = DeskEntitlement.MissionDay;

@@ -29,13 +29,13 @@ internal static class SessionClock
         // Intervals are clamped to 1 to 1440 minutes, so zero or negative input acts as 1 and
         // anything above a day acts as a daily close.
         int i = Math.Clamp(intervalMinutes, 1, 1440);
-        var midnight = new DateTime(localNow.Year, localNow.Month, localNow.Day,
+        var minuteStart = new DateTime(localNow.Year, localNow.Month, localNow.Day,
             localNow.Hour, localNow.Minute, 0, DateTimeKind.Local);
         // Boundaries count from local midnight. For example, at 10:07:30 with 15 minutes, the
         // minute is 607, the offset is 7, and the next close is 10:15. At exactly 10:15:00 the
         // offset is 0, so it returns 10:30.
-        int offset = (midnight.Hour * 60 + midnight.Minute) % i;
-        DateTime next = midnight.AddMinutes(i - offset);
+        int offset = (minuteStart.Hour * 60 + minuteStart.Minute) % i;
+        DateTime next = minuteStart.AddMinutes(i - offset);
         if (next <= localNow) next = next.AddMinutes(i);
         return next;
     }

@@ -24,7 +24,7 @@ internal sealed class SessionStrip : Control
     public string LeftCaption { get; set; } = "R";
     public string MiddleCaption { get; set; } = "CANDLE";
     public string RightCaption { get; set; } = "TRADES";
-    public string TimeText { get; set; } = "—";
+    public string LeftValueText { get; set; } = "—";
     public Color LeftValueColor { get; set; } = SpikeBrand.Text;
     public string CandleText { get; set; } = "—";
     public SessionCandleCue CandleCue { get; set; }
@@ -83,7 +83,7 @@ internal sealed class SessionStrip : Control
         DrawCaption(g, cells[0], LeftCaption);
         DrawCaption(g, cells[1], MiddleCaption);
         DrawCaption(g, cells[2], RightCaption);
-        DrawValue(g, cells[0], TimeText, LeftValueColor);
+        DrawValue(g, cells[0], LeftValueText, LeftValueColor);
         DrawValue(g, cells[2], DisciplineText, TimeDue ? SpikeBrand.Amber : SpikeBrand.Text);
 
         // The candle value sits beside its cue mark; the pair is centred in the cell.

@@ -41,10 +41,10 @@ internal static class SnipController
         // Only one markup: a fresh snip restarts it.
         if (Markup is { IsDisposed: false } m && m.HasMarks)
         {
-            DialogResult keep = MessageBox.Show(
+            DialogResult discard = MessageBox.Show(
                 Markup, "Discard the current markup?", "LorlaLor Companion",
                 MessageBoxButtons.OKCancel, MessageBoxIcon.Warning);
-            if (keep != DialogResult.OK)
+            if (discard != DialogResult.OK)
                 return;
         }
         if (Markup is { IsDisposed: false } m2)

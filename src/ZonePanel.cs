@@ -828,8 +828,8 @@ internal sealed class ZonePanel : Panel
             TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis);
         if (locked)
         {
-            var gs = new Rectangle(e.Bounds.Right - 18, e.Bounds.Y + 1, 14, e.Bounds.Height - 2);
-            GlyphArt.Draw(e.Graphics, GlyphIcon.Lock, gs, SpikeBrand.Muted);
+            var lockBox = new Rectangle(e.Bounds.Right - 18, e.Bounds.Y + 1, 14, e.Bounds.Height - 2);
+            GlyphArt.Draw(e.Graphics, GlyphIcon.Lock, lockBox, SpikeBrand.Muted);
         }
     }
 

@@ -77,7 +77,7 @@ public sealed class HudTests : IDisposable
         var hud = Desk();
         var strip = Find<SessionStrip>(hud);
         Assert.True(PumpUntil(() => strip.DisciplineText == "1"), "TRADES from the live session");
-        Assert.Equal(("+2R", "R", "CANDLE", "TRADES"), (strip.TimeText, strip.LeftCaption, strip.MiddleCaption, strip.RightCaption));
+        Assert.Equal(("+2R", "R", "CANDLE", "TRADES"), (strip.LeftValueText, strip.LeftCaption, strip.MiddleCaption, strip.RightCaption));
         Assert.True(PumpUntil(() => Rules(hud).SequenceEqual(new[] { "WAIT FOR THE RETEST" })), "the strategy's rules");
         // The tray menu is filled as it opens, so the live session brings its End session.
         var tray = ((NotifyIcon)typeof(HudForm).GetField("_tray", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(hud)).ContextMenuStrip;
