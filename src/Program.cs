@@ -78,10 +78,10 @@ internal sealed class Week1ChecklistForm : System.Windows.Forms.Form
         KeyPreview = true;
         DoubleBuffered = true;
 
-        var c = DeskEntitlement.MissionDay > 0 ? DeskEntitlement.MissionDay : 1;
+        var day = DeskEntitlement.MissionDay > 0 ? DeskEntitlement.MissionDay : 1;
         Controls.Add(new System.Windows.Forms.Label
         {
-            Text = $"MISSION DAY {c}",
+            Text = $"MISSION DAY {day}",
             Font = new System.Drawing.Font("Segoe UI", 11f, System.Drawing.FontStyle.Bold),
             ForeColor = SpikeBrand.Accent,
             BackColor = SpikeBrand.Bg,
