@@ -265,12 +265,11 @@ static class GlyphArt
                     float barW = Math.Max(2f, (iw - gap * 2f) / 3f);
                     void Bar(int index, float heightFrac)
                     {
-                        float fullH = ih;
                         // Bars are bottom-aligned and at least 2 px tall, so the shortest stays
                         // visible.
-                        float hPx = Math.Max(2f, fullH * heightFrac);
+                        float hPx = Math.Max(2f, ih * heightFrac);
                         float x = ix + index * (barW + gap);
-                        float y = iy + (fullH - hPx);
+                        float y = iy + (ih - hPx);
                         g.FillRectangle(brush, x, y, barW, hPx);
                     }
                     // The three heights, 45%, 72% and 100%, rise left to right. The last bar

@@ -2139,7 +2139,7 @@ internal sealed class HudForm : Form
         return string.Join("+", parts);
     }
 
-    private static string KeyName(uint key) => (Keys)(int)key switch
+    private static string KeyName(uint key) => (Keys)key switch
     {
         Keys.Scroll => "ScrLk",
         Keys.Pause => "Pause",

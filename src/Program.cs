@@ -153,8 +153,7 @@ internal sealed class Week1ChecklistForm : System.Windows.Forms.Form
         Controls.Add(_progress);
         // Height is fixed by the footer rather than by the step count. Four steps end at 74 + 3*74
         // + 66 = 362, so the footer at 378 leaves 16 px, and the form height is 378 + 48 = 426.
-        var fit = footerY + 48;
-        ClientSize = new System.Drawing.Size(360, fit);
+        ClientSize = new System.Drawing.Size(360, footerY + 48);
         // The rounded Region needs a handle. Before one exists, OnHandleCreated applies it, so
         // both paths clip to the same 12 px corners.
         if (IsHandleCreated)

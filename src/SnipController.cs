@@ -47,11 +47,10 @@ internal static class SnipController
             if (discard != DialogResult.OK)
                 return;
         }
-        if (Markup is { IsDisposed: false } m2)
+        if (Markup is { IsDisposed: false } doomed)
         {
             // Markup is cleared before Close, so the form's FormClosed handler sees it is no
             // longer current and does not clear a newer one.
-            MarkupForm doomed = Markup;
             Markup = null;
             doomed.Close();
         }
@@ -104,7 +103,7 @@ internal static class SnipController
     private static void RestoreHidden()
     {
         Hud?.ShowHud();
-        if (_hideWhileSnipping is { IsDisposed: false } w)
+        if (_hideWhileSnipping is { IsDisposed: false })
         {
             _hideWhileSnipping.Show();
             _hideWhileSnipping.Activate();

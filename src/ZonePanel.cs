@@ -179,13 +179,12 @@ internal sealed class ZonePanel : Panel
             AutoEllipsis = true,
         };
 
-        var c = new Font("Segoe UI", 7.5f, FontStyle.Bold);
         _play = new Label
         {
             Text = "Play",
             ForeColor = SpikeBrand.Accent,
             BackColor = SpikeBrand.Bg,
-            Font = c,
+            Font = new Font("Segoe UI", 7.5f, FontStyle.Bold),
             Bounds = new Rectangle(8, 204, 36, 16),
             Cursor = Cursors.Hand,
         };
