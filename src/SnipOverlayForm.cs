@@ -216,7 +216,7 @@ internal sealed class SnipOverlayForm : Form
         g.DrawString(hint, font, fg, x, y);
     }
 
-    /// multiply-tint the whole bitmap down to ~45% brightness.
+    /// multiply-tint the whole bitmap down to ~57% brightness.
     private static Bitmap Dim(Bitmap source)
     {
         var copy = new Bitmap(source.Width, source.Height, source.PixelFormat);
